@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Dapper;
+using MireBex.Core;
 using MireBex.Core.Data;
 using MireBex.Core.Data.MySql;
 using MireBex.Core.Models;
@@ -26,8 +27,21 @@ namespace MireBex.ResetAdmin
         {
             Console.OutputEncoding = Encoding.UTF8;
 
-            var deviceSettingsPath = Path.Combine(ResolveDataDirectory(args), "device.json");
-            var device = new DeviceSettingsStore(deviceSettingsPath).Current;
+            var dataDirectory = ResolveDataDirectory(args);
+            var device = new DeviceSettingsStore(Path.Combine(dataDirectory, "device.json")).Current;
+            // The application keeps the server in mysql.json; the device record holds it only
+            // on installations that have not saved it since.
+            var connectionFile = Path.Combine(dataDirectory, "mysql.json");
+            if (File.Exists(connectionFile))
+            {
+                var saved = Json.Deserialize<ConnectionFile>(File.ReadAllText(connectionFile));
+                device.MySqlHost = saved.Host;
+                device.MySqlPort = saved.Port > 0 ? saved.Port : 3306;
+                device.MySqlDatabase = saved.Database;
+                device.MySqlUser = saved.User;
+                device.MySqlPasswordProtected = saved.PasswordProtected;
+                device.MySqlSsl = saved.Ssl;
+            }
             if (string.IsNullOrWhiteSpace(device.MySqlHost))
             {
                 Console.WriteLine("This register has not been connected to a database server yet. Start ELLETOR Retail Pro first.");
@@ -36,18 +50,27 @@ namespace MireBex.ResetAdmin
 
             // The password was protected for the current Windows user with this exact entropy
             // string, so the tool must run under that user and the string must not change.
-            var mySqlSettings = new MySqlSettings
+            MySqlSettings mySqlSettings;
+            try
             {
-                Host = device.MySqlHost!,
-                Port = device.MySqlPort,
-                Database = device.MySqlDatabase!,
-                User = device.MySqlUser!,
-                Ssl = device.MySqlSsl ?? "preferred",
-                Password = string.IsNullOrEmpty(device.MySqlPasswordProtected) ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                    Convert.FromBase64String(device.MySqlPasswordProtected!),
-                    Encoding.UTF8.GetBytes("ELLETOR Retail MySQL password"),
-                    DataProtectionScope.CurrentUser)),
-            };
+                mySqlSettings = new MySqlSettings
+                {
+                    Host = device.MySqlHost!,
+                    Port = device.MySqlPort,
+                    Database = device.MySqlDatabase!,
+                    User = device.MySqlUser!,
+                    Ssl = device.MySqlSsl ?? "preferred",
+                    Password = string.IsNullOrEmpty(device.MySqlPasswordProtected) ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(device.MySqlPasswordProtected!),
+                        Encoding.UTF8.GetBytes("ElmeRen MySQL password"),
+                        DataProtectionScope.CurrentUser)),
+                };
+            }
+            catch (CryptographicException ex)
+            {
+                Console.WriteLine("The saved database password cannot be read by this Windows user: " + ex.Message);
+                return Exit(4);
+            }
 
             Console.WriteLine($"Database: MySQL {mySqlSettings.Host}:{mySqlSettings.Port}/{mySqlSettings.Database}");
 
@@ -131,7 +154,7 @@ namespace MireBex.ResetAdmin
         }
 
         /// <summary>The data directory: the path given as the sole argument wins; otherwise
-        /// the application's <c>DataDirectory</c> setting from <c>ElletorRetail.exe.config</c>
+        /// the application's <c>DataDirectory</c> setting from <c>ElmeRen.exe.config</c>
         /// next to this tool (the normal flat-folder layout); otherwise the per-machine
         /// default the application itself uses when that setting is empty.</summary>
         private static string ResolveDataDirectory(string[] args)
@@ -144,7 +167,7 @@ namespace MireBex.ResetAdmin
             }
             try
             {
-                var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElletorRetail.exe.config");
+                var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElmeRen.exe.config");
                 if (File.Exists(config))
                 {
                     // The first add element with this key anywhere in the file is used.
@@ -163,6 +186,17 @@ namespace MireBex.ResetAdmin
             }
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "ELLETOR Retail");
+        }
+
+        /// <summary>Shape of the application's mysql.json.</summary>
+        private sealed class ConnectionFile
+        {
+            public string? Host { get; set; }
+            public int Port { get; set; }
+            public string? Database { get; set; }
+            public string? User { get; set; }
+            public string? PasswordProtected { get; set; }
+            public string? Ssl { get; set; }
         }
 
         /// <summary>The reset tool is usually started by double-clicking it, which would otherwise open

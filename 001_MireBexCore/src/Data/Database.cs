@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Dapper;
+using MireBex.Core.Data.MySql;
 using MireBex.Core.Data.Sqlite;
 
 namespace MireBex.Core.Data
@@ -57,6 +58,13 @@ namespace MireBex.Core.Data
             db.Run(cn => cn.Execute("PRAGMA journal_mode = WAL"));
             return db;
         }
+
+        /// <summary>A shared MySQL database; <see cref="ServerName"/> is host:port/database.</summary>
+        public static Database ForMySql(MySqlSettings settings)
+            => new Database(DbProvider.MySql, () => new MySqlConnection(settings.ToString()))
+            {
+                ServerName = settings.Host + ":" + settings.Port + "/" + settings.Database
+            };
 
         public string ServerName { get; private set; }
 

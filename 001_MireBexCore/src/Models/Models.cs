@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MireBex.Core.Data;
+using MireBex.Core.Pricing;
 
 namespace MireBex.Core.Models
 {
@@ -274,5 +275,167 @@ namespace MireBex.Core.Models
         {
             return new TaxLine { Code = Code, Name = Name, Rate = Rate, Base = Base, Amount = Amount };
         }
+    }
+
+    public enum UserRole
+    {
+        Cashier = 0,
+        Supervisor = 1,
+        Manager = 2,
+        Admin = 3
+    }
+
+    /// <summary>Local time, read through one place.</summary>
+    public static class Clock
+    {
+        public static DateTime Now => DateTime.Now;
+    }
+
+    /// <summary>Tax of one rate on a sale or in a report.</summary>
+    public class TaxLine
+    {
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public decimal Rate { get; set; }
+        public decimal Base { get; set; }
+        public decimal Amount { get; set; }
+    }
+
+    [Table("sale_payments")]
+    public class SalePayment
+    {
+        public string Id { get; set; } = Ids.New();
+        public string SaleId { get; set; }
+        public string Method { get; set; }
+        public decimal Amount { get; set; }
+        public string Reference { get; set; }
+        public string Currency { get; set; }
+        public decimal? ForeignAmount { get; set; }
+        public decimal? ExchangeRate { get; set; }
+
+        /// <summary>The negative cash row for change the cash tenders could not absorb.</summary>
+        [NotMapped]
+        public bool IsChange => Reference == "change" && Amount < 0;
+    }
+
+    [Table("sale_promotions")]
+    public class SalePromotion
+    {
+        public string Id { get; set; } = Ids.New();
+        public string SaleId { get; set; }
+        public string PromotionId { get; set; }
+        public string Name { get; set; }
+        public decimal Amount { get; set; }
+        public int LineNo { get; set; }
+
+        public static SalePromotion From(string saleId, AppliedPromotion applied, int lineNo)
+        {
+            return new SalePromotion
+            {
+                SaleId = saleId, PromotionId = applied.PromotionId, Name = applied.Name,
+                Amount = applied.Amount, LineNo = lineNo
+            };
+        }
+    }
+
+    [Table("promotions")]
+    public class Promotion
+    {
+        public string Id { get; set; } = Ids.New();
+        public string Name { get; set; }
+        /// <summary>multi_buy / buy_get / percent_off / threshold.</summary>
+        public string Kind { get; set; }
+        public bool Active { get; set; } = true;
+        public DateTime? StartDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public bool AppliesToAll { get; set; }
+        /// <summary>Comma-separated ids.</summary>
+        public string CategoryIds { get; set; }
+        public string ProductIds { get; set; }
+        public int Quantity { get; set; }
+        public decimal Value { get; set; }
+        public decimal MinAmount { get; set; }
+        public int SortOrder { get; set; }
+        public DateTime CreatedAt { get; set; } = Clock.Now;
+
+        /// <summary>Active, and the day lies within the start and end days (both inclusive).</summary>
+        public bool IsRunningOn(DateTime now)
+        {
+            return Active && (StartDate == null || now.Date >= StartDate.Value.Date)
+                && (EndDate == null || now.Date <= EndDate.Value.Date);
+        }
+    }
+
+    [Table("shifts")]
+    public class Shift
+    {
+        public string Id { get; set; } = Ids.New();
+        public string TerminalId { get; set; }
+        public string TerminalName { get; set; }
+        public DateTime OpenedAt { get; set; } = Clock.Now;
+        public string OpenedById { get; set; }
+        public string OpenedByName { get; set; }
+        public decimal OpeningFloat { get; set; }
+        public DateTime? ClosedAt { get; set; }
+        public string ClosedById { get; set; }
+        public string ClosedByName { get; set; }
+        public decimal ExpectedCash { get; set; }
+        public decimal CountedCash { get; set; }
+        public string Notes { get; set; }
+
+        [NotMapped]
+        public bool IsOpen => ClosedAt == null;
+
+        /// <summary>Over when positive, short when negative.</summary>
+        [NotMapped]
+        public decimal Difference => CountedCash - ExpectedCash;
+    }
+
+    [Table("cash_movements")]
+    public class CashMovement
+    {
+        public string Id { get; set; } = Ids.New();
+        public string ShiftId { get; set; }
+        /// <summary>pay_in / pay_out / no_sale.</summary>
+        public string Kind { get; set; }
+        public decimal Amount { get; set; }
+        public string Reason { get; set; }
+        public string OperatorId { get; set; }
+        public string OperatorName { get; set; }
+        public DateTime CreatedAt { get; set; } = Clock.Now;
+
+        /// <summary>Amount as it changes the drawer: pay-outs negative.</summary>
+        [NotMapped]
+        public decimal SignedAmount => Kind == "pay_out" ? -Amount : Amount;
+    }
+
+    [Table("held_orders")]
+    public class HeldOrder
+    {
+        public string Id { get; set; } = Ids.New();
+        public string CartJson { get; set; }
+        public decimal Total { get; set; }
+        public decimal ItemCount { get; set; }
+        public string OperatorName { get; set; }
+        public DateTime CreatedAt { get; set; } = Clock.Now;
+    }
+
+    [Table("void_logs")]
+    public class VoidLog
+    {
+        public string Id { get; set; } = Ids.New();
+        /// <summary>remove_line / reduce_qty / clear_cart / delete_held / price_change.</summary>
+        public string Kind { get; set; }
+        public string ProductId { get; set; }
+        public string ProductName { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal UnitPrice { get; set; }
+        public decimal Amount { get; set; }
+        public string OperatorId { get; set; }
+        public string OperatorName { get; set; }
+        public string ShiftId { get; set; }
+        public string TerminalId { get; set; }
+        public string TerminalName { get; set; }
+        public DateTime CreatedAt { get; set; } = Clock.Now;
     }
 }

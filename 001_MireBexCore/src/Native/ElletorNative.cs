@@ -289,6 +289,13 @@ namespace MireBex.Core.Native
         }
     }
 
+    /// <summary>elletor_params_t; the layout is part of the engine interface.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct ElletorParams
+    {
+        public int Licensed;
+    }
+
     /// <summary>elletor_zip_aes_state handle, freed by the native library.</summary>
     internal sealed class ZipAesHandle : SafeHandleZeroOrMinusOneIsInvalid
     {

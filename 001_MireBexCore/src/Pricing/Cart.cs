@@ -266,6 +266,23 @@ namespace MireBex.Core.Pricing
         }
     }
 
+    /// <summary>Whole-order discount kind; the value is sent to the engine and kept in
+    /// held carts, so the numbers must not change.</summary>
+    public enum DiscountType
+    {
+        None = 0,
+        Percent = 1,
+        Amount = 2
+    }
+
+    /// <summary>A promotion the engine applied and the amount it took off.</summary>
+    public class AppliedPromotion
+    {
+        public string PromotionId { get; set; }
+        public string Name { get; set; }
+        public decimal Amount { get; set; }
+    }
+
     /// <summary>Result of running the cart through the pricing engine;
     /// <see cref="CartCalculator"/> maps the native module's JSON onto these
     /// managed classes.</summary>

@@ -17,4 +17,11 @@ namespace MireBex.Core.Pricing
         /// </summary>
         public string BarcodeStem { get; set; }
     }
+
+    /// <summary>What the five value digits of a scale label hold.</summary>
+    public enum ScaleBarcodeContent
+    {
+        Weight,
+        Price
+    }
 }

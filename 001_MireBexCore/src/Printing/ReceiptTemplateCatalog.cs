@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using MireBex.Core.Tse;
 using MireBex.Core.Pricing;
 using MireBex.Core.Models;
 namespace MireBex.Core.Printing

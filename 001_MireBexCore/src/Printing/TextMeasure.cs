@@ -93,6 +93,7 @@ namespace MireBex.Core.Printing
                     // example, at width 10, "hello world again" gives "hello worl", because the
                     // space at index 5 is not past 5.
                     if (at > width / 2) part = part.Substring(0, at);
+                    if (part.Length == 0) part = rest.Substring(0, 1);
                     yield return part.TrimEnd();
                     // Leading blanks after a break are dropped, so a continued line never starts
                     // with a space.

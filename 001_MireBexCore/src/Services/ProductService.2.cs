@@ -291,7 +291,7 @@ namespace MireBex.Core.Services
             // dörtyüz kez sorgu demekti. Önbellek transaction'ın GÖRDÜĞÜ veri için; geri alınan satırın
             // girdisi çağıranda silinir.
             var categories = new CategoryService(_db).GetAll(false)
-                .ToDictionary(c => c.Name, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             _db.InTransaction((cn, tx) =>
             {
@@ -300,7 +300,7 @@ namespace MireBex.Core.Services
                 result = new ImportResult();
                 // Reloaded inside the transaction so the cache reflects exactly what this
                 // transaction sees.
-                categories = cn.Query<Category>("SELECT * FROM categories", transaction: tx).ToDictionary(c => c.Name, StringComparer.OrdinalIgnoreCase);
+                categories = cn.Query<Category>("SELECT * FROM categories", transaction: tx).GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
                 for (int r = 1; r < table.Count; r++)
                 {
                     var row = table[r];

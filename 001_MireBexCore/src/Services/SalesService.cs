@@ -1,8 +1,6 @@
 using System;
 using Dapper;
-using Newtonsoft.Json;
 using MireBex.Core.Data;
-using MireBex.Core.Exceptions;
 using MireBex.Core.Models;
 using MireBex.Core.Pricing;
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Dapper;
 using MireBex.Core.Data;
 using MireBex.Core.Models;
 
@@ -28,5 +30,60 @@ namespace MireBex.Core.Services {
         public decimal Amount { get; set; }
         public List<AmountRow> ByCashier { get; set; } = new List<AmountRow>();
         public List<AmountRow> ByKind { get; set; } = new List<AmountRow>();
+    }
+
+    /// <summary>Audit of voided carts, removed lines and price changes.</summary>
+    public class VoidService {
+
+        private readonly Database _db;
+
+
+        public VoidService( Database db ) {
+            _db = db;
+        }
+
+
+        public void Add( VoidLog log ) {
+            _db.Run( cn => Crud.Insert( cn, log ) );
+        }
+
+
+        /// <summary>Voids in the query's range (From inclusive, To exclusive), oldest first.</summary>
+        public List<VoidLog> Find( VoidQuery q ) {
+            string where = "1 = 1";
+            if ( q.From != null ) where += " AND CreatedAt >= @From";
+            if ( q.To != null ) where += " AND CreatedAt < @To";
+            if ( !q.ShiftId.IsBlank() ) where += " AND ShiftId = @ShiftId";
+            if ( !q.Search.IsBlank() )
+                where += " AND (ProductName LIKE @like ESCAPE '!' OR OperatorName LIKE @like ESCAPE '!')";
+            // Limit and offset are clamped integers, so they can be written into the SQL.
+            string sql = "SELECT * FROM void_logs WHERE " + where + " ORDER BY CreatedAt LIMIT "
+                + Math.Max( 1, q.Limit ) + " OFFSET " + Math.Max( 0, q.Offset );
+            return _db.Run( cn => cn.Query<VoidLog>( sql,
+                new { q.From, q.To, q.ShiftId, like = q.Search.ToLikePattern() } ).AsList() );
+        }
+
+
+        public VoidSummary Summarize( IEnumerable<VoidLog> rows ) {
+            var list = rows.ToList();
+            return new VoidSummary {
+                Count = list.Count,
+                Amount = list.Sum( v => v.Amount ),
+                ByCashier = Group( list, v => v.OperatorName ?? "-" ),
+                ByKind = Group( list, v => v.Kind )
+            };
+        }
+
+
+        private static List<AmountRow> Group( List<VoidLog> rows, Func<VoidLog, string> key ) {
+            return rows.GroupBy( key )
+                .Select( g => new AmountRow {
+                    Name = g.Key,
+                    Quantity = g.Sum( v => v.Quantity ),
+                    Amount = g.Sum( v => v.Amount ),
+                    Count = g.Count()
+                } )
+                .OrderByDescending( r => r.Amount ).ToList();
+        }
     }
 }

@@ -28,7 +28,7 @@ namespace MireBex.Core.Data.MySql
         /// <inheritdoc/>
         public override System.Data.UpdateRowSource UpdatedRowSource { get; set; }
         /// <summary>The connection the command runs on.</summary>
-        public MySqlConnection Connection { get; set; }
+        public new MySqlConnection Connection { get; set; }
         /// <inheritdoc/>
         protected override System.Data.Common.DbConnection DbConnection
         {

@@ -21,6 +21,9 @@ namespace MireBex.Core.Data.Sqlite
 		/// </summary>
 		public const int OK = 0, ROW = 100, DONE = 101, BUSY = 5, LOCKED = 6;
 
+		public const int SQLITE_OK = 0, SQLITE_ERROR = 1, SQLITE_BUSY = 5, SQLITE_LOCKED = 6, SQLITE_DONE = 101,
+			SQLITE_OPEN_READONLY = 0x1, SQLITE_OPEN_READWRITE = 0x2, SQLITE_OPEN_CREATE = 0x4;
+
 		public const int TYPE_INTEGER = 1, TYPE_FLOAT = 2, TYPE_TEXT = 3, TYPE_BLOB = 4, TYPE_NULL = 5;
 
 		public const int OPEN_READONLY = 0x1, OPEN_READWRITE = 0x2, OPEN_CREATE = 0x4, OPEN_FULLMUTEX = 0x10000;
@@ -63,6 +66,8 @@ namespace MireBex.Core.Data.Sqlite
 
 		[DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
 		public static extern int sqlite3_changes(IntPtr db);
+		[DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
+		public static extern int sqlite3_total_changes(IntPtr db);
 
 		[DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]
 		public static extern void sqlite3_interrupt(IntPtr db);

@@ -1,0 +1,136 @@
+-- MySQL schema, version 1 (InnoDB, utf8mb4). Same tables, columns and index names as SQLite.
+-- Indexes sit inside CREATE TABLE: MySQL has no CREATE INDEX IF NOT EXISTS and DDL commits implicitly.
+CREATE TABLE IF NOT EXISTS settings (
+    SettingKey VARCHAR(100) NOT NULL, SettingValue MEDIUMTEXT NULL, PRIMARY KEY (SettingKey)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS users (
+    Id CHAR(32) NOT NULL, Username VARCHAR(100) NOT NULL, PasswordHash VARCHAR(512) NULL,
+    PinHash VARCHAR(512) NULL, DisplayName VARCHAR(200) NULL, Role INT NOT NULL DEFAULT 0,
+    Active TINYINT(1) NOT NULL DEFAULT 1, CreatedAt DATETIME(3) NOT NULL,
+    LastLoginAt DATETIME(3) NULL, PRIMARY KEY (Id), UNIQUE KEY ux_users_username (Username)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS categories (
+    Id CHAR(32) NOT NULL, Name VARCHAR(200) NOT NULL, Color VARCHAR(20) NULL,
+    SortOrder INT NOT NULL DEFAULT 0, MinAge INT NOT NULL DEFAULT 0,
+    Active TINYINT(1) NOT NULL DEFAULT 1, CreatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS products (
+    Id CHAR(32) NOT NULL, Name VARCHAR(200) NOT NULL, Code VARCHAR(64) NULL,
+    Barcode VARCHAR(64) NULL, CategoryId CHAR(32) NULL, Price DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CostPrice DECIMAL(18,4) NOT NULL DEFAULT 0, Unit VARCHAR(20) NULL,
+    Stock DECIMAL(18,4) NOT NULL DEFAULT 0, TrackInventory TINYINT(1) NOT NULL DEFAULT 1,
+    TaxExempt TINYINT(1) NOT NULL DEFAULT 0, TaxRateIds VARCHAR(400) NULL,
+    MinAge INT NOT NULL DEFAULT 0, Favorite TINYINT(1) NOT NULL DEFAULT 0,
+    SoldByWeight TINYINT(1) NOT NULL DEFAULT 0, DepositAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ImagePath VARCHAR(500) NULL, Active TINYINT(1) NOT NULL DEFAULT 1, Description TEXT NULL,
+    SaleCount DECIMAL(18,4) NOT NULL DEFAULT 0, CreatedAt DATETIME(3) NOT NULL,
+    UpdatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id), KEY ix_products_barcode (Barcode),
+    KEY ix_products_code (Code), KEY ix_products_category (CategoryId),
+    KEY ix_products_name (Name),
+    CONSTRAINT fk_products_category FOREIGN KEY (CategoryId) REFERENCES categories (Id) ON DELETE SET NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS members (
+    Id CHAR(32) NOT NULL, Code VARCHAR(64) NULL, FirstName VARCHAR(100) NOT NULL,
+    LastName VARCHAR(100) NULL, Phone VARCHAR(50) NULL, Email VARCHAR(200) NULL,
+    Birthday DATETIME(3) NULL, Address VARCHAR(500) NULL, Points DECIMAL(18,4) NOT NULL DEFAULT 0,
+    TotalSpent DECIMAL(18,4) NOT NULL DEFAULT 0, Level VARCHAR(50) NULL, Notes TEXT NULL,
+    CreatedAt DATETIME(3) NOT NULL, UpdatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id),
+    KEY ix_members_code (Code), KEY ix_members_phone (Phone)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS promotions (
+    Id CHAR(32) NOT NULL, Name VARCHAR(200) NOT NULL, Kind VARCHAR(20) NOT NULL,
+    Active TINYINT(1) NOT NULL DEFAULT 1, StartDate DATETIME(3) NULL, EndDate DATETIME(3) NULL,
+    AppliesToAll TINYINT(1) NOT NULL DEFAULT 0, CategoryIds TEXT NULL, ProductIds TEXT NULL,
+    Quantity INT NOT NULL DEFAULT 0, Value DECIMAL(18,4) NOT NULL DEFAULT 0,
+    MinAmount DECIMAL(18,4) NOT NULL DEFAULT 0, SortOrder INT NOT NULL DEFAULT 0,
+    CreatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS shifts (
+    Id CHAR(32) NOT NULL, TerminalId CHAR(32) NOT NULL, TerminalName VARCHAR(200) NULL,
+    OpenedAt DATETIME(3) NOT NULL, OpenedById CHAR(32) NULL, OpenedByName VARCHAR(200) NULL,
+    OpeningFloat DECIMAL(18,4) NOT NULL DEFAULT 0, ClosedAt DATETIME(3) NULL,
+    ClosedById CHAR(32) NULL, ClosedByName VARCHAR(200) NULL,
+    ExpectedCash DECIMAL(18,4) NOT NULL DEFAULT 0, CountedCash DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes VARCHAR(1000) NULL, PRIMARY KEY (Id), KEY ix_shifts_terminal (TerminalId, ClosedAt),
+    KEY ix_shifts_opened (OpenedAt)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS cash_movements (
+    Id CHAR(32) NOT NULL, ShiftId CHAR(32) NOT NULL, Kind VARCHAR(20) NOT NULL,
+    Amount DECIMAL(18,4) NOT NULL DEFAULT 0, Reason VARCHAR(500) NULL, OperatorId CHAR(32) NULL,
+    OperatorName VARCHAR(200) NULL, CreatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id),
+    KEY ix_cash_movements_shift (ShiftId, CreatedAt),
+    CONSTRAINT fk_cash_movements_shift FOREIGN KEY (ShiftId) REFERENCES shifts (Id) ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sales (
+    Id CHAR(32) NOT NULL, Kind VARCHAR(20) NOT NULL DEFAULT 'sale',
+    Status VARCHAR(30) NOT NULL DEFAULT 'completed', OrderNumber VARCHAR(64) NOT NULL,
+    CreatedAt DATETIME(3) NOT NULL, Subtotal DECIMAL(18,4) NOT NULL DEFAULT 0,
+    DiscountAmount DECIMAL(18,4) NOT NULL DEFAULT 0, TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0, PaidAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ChangeAmount DECIMAL(18,4) NOT NULL DEFAULT 0, TaxIncluded TINYINT(1) NOT NULL DEFAULT 0,
+    MemberId CHAR(32) NULL, MemberName VARCHAR(200) NULL, OperatorId CHAR(32) NULL,
+    OperatorName VARCHAR(200) NULL, OriginalSaleId CHAR(32) NULL,
+    RoundingAmount DECIMAL(18,4) NOT NULL DEFAULT 0, ShiftId CHAR(32) NULL,
+    TerminalId CHAR(32) NULL, PromotionAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Notes TEXT NULL, PRIMARY KEY (Id), KEY ix_sales_order (OrderNumber),
+    KEY ix_sales_created (CreatedAt), KEY ix_sales_terminal (TerminalId, CreatedAt),
+    KEY ix_sales_shift (ShiftId, CreatedAt), KEY ix_sales_original (OriginalSaleId),
+    KEY ix_sales_member (MemberId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sale_items (
+    Id CHAR(32) NOT NULL, SaleId CHAR(32) NOT NULL, ProductId CHAR(32) NULL,
+    ProductName VARCHAR(200) NULL, Barcode VARCHAR(64) NULL, CategoryId CHAR(32) NULL,
+    CategoryName VARCHAR(200) NULL, Quantity DECIMAL(18,4) NOT NULL DEFAULT 0,
+    UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0, DiscountAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    LineTotal DECIMAL(18,4) NOT NULL DEFAULT 0, TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CostPrice DECIMAL(18,4) NOT NULL DEFAULT 0, TaxExempt TINYINT(1) NOT NULL DEFAULT 0,
+    TaxCodes VARCHAR(50) NULL, IsDeposit TINYINT(1) NOT NULL DEFAULT 0,
+    IsManual TINYINT(1) NOT NULL DEFAULT 0, Note TEXT NULL,
+    RefundedQuantity DECIMAL(18,4) NOT NULL DEFAULT 0, LineNo INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id), KEY ix_sale_items_sale (SaleId, LineNo),
+    KEY ix_sale_items_product (ProductId),
+    CONSTRAINT fk_sale_items_sale FOREIGN KEY (SaleId) REFERENCES sales (Id) ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sale_taxes (
+    Id CHAR(32) NOT NULL, SaleId CHAR(32) NOT NULL, Code VARCHAR(10) NULL, Name VARCHAR(100) NULL,
+    Rate DECIMAL(9,4) NOT NULL DEFAULT 0, Base DECIMAL(18,4) NOT NULL DEFAULT 0,
+    Amount DECIMAL(18,4) NOT NULL DEFAULT 0, PRIMARY KEY (Id), KEY ix_sale_taxes_sale (SaleId),
+    CONSTRAINT fk_sale_taxes_sale FOREIGN KEY (SaleId) REFERENCES sales (Id) ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sale_payments (
+    Id CHAR(32) NOT NULL, SaleId CHAR(32) NOT NULL, Method VARCHAR(50) NOT NULL,
+    Amount DECIMAL(18,4) NOT NULL DEFAULT 0, Reference VARCHAR(200) NULL,
+    Currency VARCHAR(10) NULL, ForeignAmount DECIMAL(18,4) NULL, ExchangeRate DECIMAL(18,8) NULL,
+    PRIMARY KEY (Id), KEY ix_sale_payments_sale (SaleId),
+    CONSTRAINT fk_sale_payments_sale FOREIGN KEY (SaleId) REFERENCES sales (Id) ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sale_promotions (
+    Id CHAR(32) NOT NULL, SaleId CHAR(32) NOT NULL, PromotionId CHAR(32) NULL,
+    Name VARCHAR(200) NULL, Amount DECIMAL(18,4) NOT NULL DEFAULT 0, LineNo INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id), KEY ix_sale_promotions_sale (SaleId, LineNo),
+    CONSTRAINT fk_sale_promotions_sale FOREIGN KEY (SaleId) REFERENCES sales (Id) ON DELETE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS inventory_logs (
+    Id CHAR(32) NOT NULL, ProductId CHAR(32) NULL, ProductName VARCHAR(200) NULL,
+    Quantity DECIMAL(18,4) NOT NULL DEFAULT 0, PreviousStock DECIMAL(18,4) NOT NULL DEFAULT 0,
+    CurrentStock DECIMAL(18,4) NOT NULL DEFAULT 0, Source VARCHAR(30) NULL,
+    Notes TEXT NULL, SaleId CHAR(32) NULL, OperatorId CHAR(32) NULL,
+    OperatorName VARCHAR(200) NULL, CreatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id),
+    KEY ix_inventory_logs_created (CreatedAt), KEY ix_inventory_logs_product (ProductId, CreatedAt)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS held_orders (
+    Id CHAR(32) NOT NULL, CartJson MEDIUMTEXT NOT NULL, Total DECIMAL(18,4) NOT NULL DEFAULT 0,
+    ItemCount DECIMAL(18,4) NOT NULL DEFAULT 0, OperatorName VARCHAR(200) NULL,
+    CreatedAt DATETIME(3) NOT NULL, PRIMARY KEY (Id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS void_logs (
+    Id CHAR(32) NOT NULL, Kind VARCHAR(30) NOT NULL, ProductId CHAR(32) NULL,
+    ProductName VARCHAR(200) NULL, Quantity DECIMAL(18,4) NOT NULL DEFAULT 0,
+    UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0, Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+    OperatorId CHAR(32) NULL, OperatorName VARCHAR(200) NULL, ShiftId CHAR(32) NULL,
+    TerminalId CHAR(32) NULL, TerminalName VARCHAR(200) NULL, CreatedAt DATETIME(3) NOT NULL,
+    PRIMARY KEY (Id), KEY ix_void_logs_created (CreatedAt), KEY ix_void_logs_shift (ShiftId)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS sequences (
+    Name VARCHAR(100) NOT NULL, CurrentValue BIGINT NOT NULL DEFAULT 0, PRIMARY KEY (Name)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -1,0 +1,2 @@
+-- No SQL: ux_sales_order is created by Database.UniqueOrderNumbers (code step 3), which first
+-- renumbers duplicate sales.OrderNumber values and then drops ix_sales_order.

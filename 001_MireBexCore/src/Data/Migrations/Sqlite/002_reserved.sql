@@ -1,0 +1,1 @@
+-- Reserved: no schema change. Kept so that migration 3 has its number.

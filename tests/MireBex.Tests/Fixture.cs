@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using MireBex.Core.Data;
+using MireBex.Core.Services;
+
+namespace MireBex.Tests;
+
+/// <summary>Shared set-up: the code pages the receipt encoders use, and fresh local databases.</summary>
+public static class Fixture
+{
+    [ModuleInitializer]
+    internal static void Init() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    /// <summary>A new local database file with every migration applied, as the app creates it.</summary>
+    public static Database NewDatabase()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N") + ".db");
+        Database.CreateFile(path);
+        return Database.ForSqliteFile(path);
+    }
+
+    public static PosServices NewServices() => new PosServices(NewDatabase());
+}
