@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using Dapper;
@@ -189,14 +190,15 @@ namespace MireBex.ResetAdmin
         }
 
         /// <summary>Shape of the application's mysql.json.</summary>
+        [DataContract]
         private sealed class ConnectionFile
         {
-            public string? Host { get; set; }
-            public int Port { get; set; }
-            public string? Database { get; set; }
-            public string? User { get; set; }
-            public string? PasswordProtected { get; set; }
-            public string? Ssl { get; set; }
+            [DataMember] public string? Host { get; set; }
+            [DataMember] public int Port { get; set; }
+            [DataMember] public string? Database { get; set; }
+            [DataMember] public string? User { get; set; }
+            [DataMember] public string? PasswordProtected { get; set; }
+            [DataMember] public string? Ssl { get; set; }
         }
 
         /// <summary>The reset tool is usually started by double-clicking it, which would otherwise open

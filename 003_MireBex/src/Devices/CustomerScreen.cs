@@ -103,10 +103,10 @@ namespace MireBex.Devices
                 var target = FindTarget(out reason);
                 if (target == null)
                 {
-                    // Without a usable monitor the window closes and the device reports Faulted; a
+                    // Without a usable monitor the window closes and the device reports Error; a
                     // later display change can bring it back.
                     CloseWindow();
-                    SetStatus(DeviceStatus.Faulted, reason);
+                    SetStatus(DeviceStatus.Error, reason);
                     return;
                 }
                 if (_window == null)
@@ -124,12 +124,12 @@ namespace MireBex.Devices
                 {
                     _window.PlaceOn(target.Value.Bounds);
                 }
-                SetStatus(DeviceStatus.Running, target.Value.Description);
+                SetStatus(DeviceStatus.Online, target.Value.Description);
             }
             catch (Exception ex)
             {
                 Log.Error("Customer screen", ex);
-                SetStatus(DeviceStatus.Faulted, ex.Message);
+                SetStatus(DeviceStatus.Error, ex.Message);
             }
         }
 

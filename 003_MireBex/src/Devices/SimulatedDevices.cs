@@ -57,10 +57,10 @@ namespace MireBex.Devices
                 }
                 catch (Exception ex)
                 {
-                    // Any failure while building or running the window marks the device Faulted; a
+                    // Any failure while building or running the window marks the device Error; a
                     // throwing status handler is swallowed so the thread ends quietly.
                     Log.Error("Simulated device " + Setup.Role, ex);
-                    Status = DeviceStatus.Faulted;
+                    Status = DeviceStatus.Error;
                     try { StatusChanged?.Invoke(this, EventArgs.Empty); } catch (Exception) { }
                 }
             })
@@ -106,7 +106,7 @@ namespace MireBex.Devices
             // Dispose may have run before the window was built; then it is never shown.
             if (_disposed) return;
             _window.Show();
-            Status = DeviceStatus.Running;
+            Status = DeviceStatus.Online;
             try { StatusChanged?.Invoke(this, EventArgs.Empty); } catch (Exception ex) { Log.Error("Simulated device status handler", ex); }
             // Pumps messages until Dispose calls BeginInvokeShutdown.
             Dispatcher.Run();

@@ -181,7 +181,7 @@ namespace MireBex.ViewModels
         /// non-cash payments have already covered.</summary>
         public decimal Rounding => IsCash
             ? SalesService.CashRoundingFor(Totals.Total, Payments.Where(p => p.Method != CashMethod)
-                .Sum(p => p.Amount), cashing: true, step: CashStep) : 0;
+                .Sum(p => p.Amount), hasCash: true, step: CashStep) : 0;
 
         /// <summary>Still owed, in the base currency.</summary>
         public decimal Remaining => Math.Max(0, Totals.Total + Rounding - Paid);

@@ -77,7 +77,7 @@ namespace MireBex.Views
         void UpdateDatabaseChip()
         {
             var db = AppHost.Services.Db;
-            bool network = db.Provider == MireBex.Core.Data.DbProvider.SqlServer;
+            bool network = db.Provider == MireBex.Core.Data.DbProvider.MySql;
             DbIcon.Data = (System.Windows.Media.Geometry)FindResource(network ? "Icon.Globe" : "Icon.Monitor");
             DbText.Text = Loc.T(network ? "Data.ModeNetwork" : "Data.ModeLocal")
                 + (network ? "  ·  " + db.ServerName : "");

@@ -515,7 +515,7 @@ namespace MireBex.Views
         private void AskExit()
         {
             ExitDialog.Choice c = ExitDialog.Ask();
-            if (c == ExitDialog.Choice.None)
+            if (c == ExitDialog.Choice.Cancel)
             {
                 return;
             }

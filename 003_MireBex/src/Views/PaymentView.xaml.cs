@@ -84,7 +84,7 @@ namespace MireBex.Views
             if (_vm.HasPayments &&
                 !Prompt.Confirm(Loc.T(_vm.HasTerminalPayments
                     ? "CardTerminal.DiscardCharged" : "Payment.DiscardSplit"),
-                    requireConfirm: _vm.HasTerminalPayments))
+                    destructive: _vm.HasTerminalPayments))
             {
                 return;
             }
@@ -117,7 +117,7 @@ namespace MireBex.Views
                 }
                 if (!Prompt.Confirm(Loc.T(_vm.HasTerminalPayments
                         ? "CardTerminal.DiscardCharged" : "Payment.DiscardSplit"),
-                        requireConfirm: _vm.HasTerminalPayments))
+                        destructive: _vm.HasTerminalPayments))
                 {
                     return false;
                 }
@@ -203,7 +203,7 @@ namespace MireBex.Views
             // Money charged on a terminal must really be refunded there or the merchant's own
             // count of takings no longer agrees with the receipt.
             if (CardTerminals.IsTerminalReference(line.Reference) &&
-                !Prompt.Confirm(Loc.T("CardTerminal.RemoveCharged"), requireConfirm: true))
+                !Prompt.Confirm(Loc.T("CardTerminal.RemoveCharged"), destructive: true))
             {
                 return;
             }

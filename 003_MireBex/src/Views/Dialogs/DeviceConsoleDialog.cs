@@ -302,7 +302,7 @@ namespace MireBex.Views.Dialogs
                         break;
                     case "receiptPrinter":
                         var doc = new ReceiptDocument(32)
-                            .Text(profile.Name, Align.Center, bold: true, big: true)
+                            .Text(profile.Name, Align.Center, bold: true, large: true)
                             .Separator().Pair("ABCDEFGHIJKLMNOPQRSTUVWXYZ", "123")
                             .Pair(Loc.T("Printer.SampleItem1"), "1.99", true).Text(DateTime.Now.ToString("g", Loc.Culture), Align.Right);
                         Write(new ReceiptEncoder(profile).Encode(doc));

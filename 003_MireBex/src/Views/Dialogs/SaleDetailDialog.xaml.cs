@@ -106,7 +106,7 @@ namespace MireBex.Views.Dialogs
 
         private void OnPrint(object sender, RoutedEventArgs e)
         {
-            ReceiptService.PrintSale(_sale, reprint: true, silent: false, html: true);
+            ReceiptService.PrintSale(_sale, reprint: true, silent: false);
         }
 
         private void OnRefund(object sender, RoutedEventArgs e)
@@ -117,7 +117,7 @@ namespace MireBex.Views.Dialogs
 
             Toast.Success(Loc.F("Refund.Done", Loc.Money(-dialog.Result.TotalAmount)));
             if (ReceiptService.AutoPrint)
-                ReceiptService.PrintSale(dialog.Result, reprint: false, silent: true, html: true);
+                ReceiptService.PrintSale(dialog.Result, reprint: false, silent: true);
             // Reloading also rebuilds the refund history and the refund button's visibility.
             Load();   //  refresh the refunded quantities
         }

@@ -222,10 +222,10 @@ namespace MireBex.Views.Pages
                     return;
                 }
             }
-            // remember is false whenever the quantity came from the scale or the price came from a
+            // merge is false whenever the quantity came from the scale or the price came from a
             // label.
             var exact = product.SoldByWeight || hit.LabelPrice != null;
-            if (!_vm.AddProduct(product, quantity, price, remember: !exact, fromLabel: hit.LabelPrice != null))
+            if (!_vm.AddProduct(product, quantity, price, merge: !exact, isLabel: hit.LabelPrice != null))
             {
                 Toast.Warning(Loc.T("Pos.OutOfStock"));
             }
@@ -362,7 +362,7 @@ namespace MireBex.Views.Pages
             {
                 return;
             }
-            if (!Prompt.Confirm(Loc.T("Pos.ClearCartConfirm"), Loc.T("Pos.ClearCart"), dangerous: true))
+            if (!Prompt.Confirm(Loc.T("Pos.ClearCartConfirm"), Loc.T("Pos.ClearCart"), destructive: true))
             {
                 return;
             }
@@ -382,7 +382,7 @@ namespace MireBex.Views.Pages
                 Toast.Warning(Loc.T("Pos.NoLastSale"));
                 return;
             }
-            ReceiptService.PrintSale(sale, silent: true, openDrawer: false, manual: true);
+            ReceiptService.PrintSale(sale, silent: true, openDrawer: false, reprint: true);
             FocusSearch();
         }
 

@@ -93,7 +93,7 @@ namespace MireBex.Views.Pages
         {
             var p = ProductOf(sender);
             if (!Prompt.Confirm(Loc.F("Products.DeleteConfirm", p.Name), Loc.T("Common.Delete"),
-                dangerous: true))
+                destructive: true))
             {
                 return;
             }

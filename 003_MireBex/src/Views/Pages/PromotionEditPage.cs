@@ -49,7 +49,7 @@ namespace MireBex.Views.Pages
             ActiveBox.IsChecked = _edit.Active;
 
             var ticked = Split(_edit.CategoryIds);
-            foreach (var cat in AppHost.Services.Categories.GetAll(includeInactive: false))
+            foreach (var cat in AppHost.Services.Categories.GetAll(activeOnly: true))
             {
                 var box = new CheckBox { Content = cat.Name, Tag = cat.Id, IsChecked = ticked.Contains(cat.Id), Margin = new Thickness(0, 0, 16, 6) };
                 box.Click += OnChanged;

@@ -17,7 +17,7 @@ namespace MireBex.Views.Pages
             // resource changes.
             DataNav.SetResourceReference(System.Windows.Controls.ContentControl.ContentProperty, "Settings.Nav.NetworkData");
             // ライセンスはLocalDB（配布）版だけの機能。
-            if (AppHost.Services.Db.Provider != DbProvider.LocalDb) Nav.Children.Remove(LicenseNav);
+            if (AppHost.Services.Db.Provider != DbProvider.Sqlite) Nav.Children.Remove(LicenseNav);
         }
 
         public override void OnNavigatedTo()

@@ -54,7 +54,7 @@ namespace MireBex.Views.Pages
         {
             var sale = (Sale)((FrameworkElement)sender).DataContext;
             // Prints from the Sale as last loaded into the list, without fetching it again.
-            ReceiptService.PrintSale(sale, reprint: true, futureTax: false, smart: true);
+            ReceiptService.PrintSale(sale, reprint: true);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace MireBex.Views.Settings
 
         private void Load()
         {
-            var categories = AppHost.Services.Categories.GetAll(includeInactive: false);
+            var categories = AppHost.Services.Categories.GetAll();
             List.ItemsSource = categories;
             Empty.Visibility = categories.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -77,7 +77,7 @@ namespace MireBex.Views.Settings
         private void OnDelete(object sender, RoutedEventArgs e)
         {
             var category = Of(sender);
-            if (!Prompt.Confirm(Loc.F("Categories.DeleteConfirm", category.Name), Loc.T("Common.Delete"), danger: true))
+            if (!Prompt.Confirm(Loc.F("Categories.DeleteConfirm", category.Name), Loc.T("Common.Delete"), destructive: true))
             {
                 return;
             }

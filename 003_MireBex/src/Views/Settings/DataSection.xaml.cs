@@ -23,7 +23,7 @@ namespace MireBex.Views.Settings
             ServerHost.Content = new ServerSection();
 
             // File backup / restore don't apply to a shared database.
-            if (AppHost.Services.Db.Provider == MireBex.Core.Data.DbProvider.Network)
+            if (AppHost.Services.Db.Provider == MireBex.Core.Data.DbProvider.MySql)
             {
                 foreach (var element in new FrameworkElement[] { BackupTitle, BackupCard, RestoreTitle, RestoreCard })
                     element.Visibility = Visibility.Collapsed;
@@ -106,7 +106,7 @@ namespace MireBex.Views.Settings
 
         void OnRemovePassword(object sender, RoutedEventArgs e)
         {
-            if (!Prompt.Confirm(Loc.T("Data.PasswordRemoveConfirm"), Loc.T("Data.PasswordRemove"), danger: false)) return;
+            if (!Prompt.Confirm(Loc.T("Data.PasswordRemoveConfirm"), Loc.T("Data.PasswordRemove"), destructive: false)) return;
             if (!Prompt.Try(() => BackupService.SetPassword(null))) return;
             Log.Info("Backup password removed by " + AppHost.CurrentUser?.Username);
             Refresh();

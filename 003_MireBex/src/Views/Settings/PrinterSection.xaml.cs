@@ -102,7 +102,7 @@ namespace MireBex.Views.Settings
             try
             {
                 var builder = new ReceiptBuilder(AppHost.Store, Loc.T, Loc.Culture, DeviceManager.Templates);
-                document = builder.BuildSale(sale, columns, copy: false);
+                document = builder.BuildSale(sale, columns, reprint: false);
             }
             catch (Exception ex)
             {

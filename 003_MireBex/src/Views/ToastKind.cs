@@ -1,0 +1,4 @@
+namespace MireBex.Views
+{
+    public enum ToastKind { Success, Info, Warning, Error }
+}
