@@ -1,6 +1,4 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 
@@ -26,54 +24,9 @@ namespace MireBex.Core.Data.MySql
         }
     }
 
-    /// <summary>The parameters of a <see cref="MySqlCommand"/>; names match without a leading @, ? or : and without case.</summary>
-    public sealed class MySqlParameterCollection : DbParameterCollection
+    /// <summary>The parameters of a <see cref="MySqlCommand"/>; names match without a leading @, ?, : and without case.</summary>
+    public sealed class MySqlParameterCollection : DbParameterList<MySqlParameter>
     {
-        private readonly List<MySqlParameter> _items = new List<MySqlParameter>();
-
-        public override int Count => _items.Count;
-        public override object SyncRoot => ((ICollection)_items).SyncRoot;
-
-        public override int Add(object value)
-        {
-            _items.Add((MySqlParameter)value);
-            return _items.Count - 1;
-        }
-
-        public override void AddRange(Array values)
-        {
-            foreach (var value in values) Add(value);
-        }
-
-        public override void Clear() => _items.Clear();
-        public override bool Contains(object value) => _items.Contains(value as MySqlParameter);
-        public override bool Contains(string value) => IndexOf(value) >= 0;
-        public override void CopyTo(Array array, int index) => ((ICollection)_items).CopyTo(array, index);
-        public override IEnumerator GetEnumerator() => _items.GetEnumerator();
-        public override int IndexOf(object value) => _items.IndexOf(value as MySqlParameter);
-
-        public override int IndexOf(string parameterName)
-        {
-            var name = Bare(parameterName);
-            return _items.FindIndex(p => string.Equals(Bare(p.ParameterName), name, StringComparison.OrdinalIgnoreCase));
-        }
-
-        public override void Insert(int index, object value) => _items.Insert(index, (MySqlParameter)value);
-        public override void Remove(object value) => _items.Remove(value as MySqlParameter);
-        public override void RemoveAt(int index) => _items.RemoveAt(index);
-        public override void RemoveAt(string parameterName) => RemoveAt(Checked(parameterName));
-        protected override DbParameter GetParameter(int index) => _items[index];
-        protected override DbParameter GetParameter(string parameterName) => _items[Checked(parameterName)];
-        protected override void SetParameter(int index, DbParameter value) => _items[index] = (MySqlParameter)value;
-        protected override void SetParameter(string parameterName, DbParameter value) => _items[Checked(parameterName)] = (MySqlParameter)value;
-
-        private int Checked(string parameterName)
-        {
-            var index = IndexOf(parameterName);
-            if (index < 0) throw new IndexOutOfRangeException("No parameter named " + parameterName);
-            return index;
-        }
-
-        private static string Bare(string name) => (name ?? "").TrimStart('@', '?', ':');
+        public MySqlParameterCollection() : base('@', '?', ':') { }
     }
 }
