@@ -183,7 +183,7 @@ namespace MireBex.Views
                 }
             }
             // Type_none sits outside the panel, so it is appended. It starts checked and shares
-            // the group, so First finds a button. Its missing Tag makes storeType null.
+            // the group, so First finds a button. Its Tag "none" makes setup seed no samples.
             var storeType = StoreTypePanel.Children.OfType<RadioButton>().Concat(new[] { Type_none })
                 .First(r => r.IsChecked == true).Tag as string;
 
