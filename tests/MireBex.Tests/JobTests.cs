@@ -48,7 +48,7 @@ public class JobTests
         { Store = new StoreSettings { StoreName = "X" }, AdminPassword = "pass1" })).Message);
 
         var empty = Fixture.NewServices();
-        empty.Setup.Initialize(new SetupRequest { Store = new StoreSettings { StoreName = "Bare" }, AdminUsername = "boss", AdminPassword = "pass1", StoreType = null });
+        empty.Setup.Initialize(new SetupRequest { Store = new StoreSettings { StoreName = "Bare" }, AdminUsername = "boss", AdminPassword = "pass1", StoreType = "none" });
         Assert.Equal(0, empty.Products.Count());
     }
 
