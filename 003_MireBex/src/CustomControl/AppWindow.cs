@@ -97,12 +97,6 @@ namespace MireBex.CustomControl
             UpdateCaption();
         }
 
-        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
-        {
-            base.OnPropertyChanged(e);
-            if (e.Property == ResizeModeProperty) UpdateCaption();
-        }
-
         /// <summary>Dragging the top band moves the window; a double click there maximises or restores it.</summary>
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -8,8 +7,8 @@ using MireBex.Infrastructure;
 namespace MireBex.CustomControl
 {
     /// <summary>
-    /// A number box: typed text is read in the language's culture (<see cref="Loc.Culture"/>);
-    /// empty or unreadable text gives a null <see cref="Value"/>. The arrow keys and the two
+    /// A number box: typed text is read with <see cref="Parse.TryDecimal"/> (the language's
+    /// culture, then invariant); empty or unreadable text gives a null <see cref="Value"/>. The arrow keys and the two
     /// small buttons step by one. The template is the implicit style in Themes/Shared.xaml.
     /// </summary>
     public class NumericUpDown : Control
@@ -79,7 +78,7 @@ namespace MireBex.CustomControl
             if (_showing) return;
             decimal parsed;
             _reading = true;
-            Value = decimal.TryParse(_text.Text, NumberStyles.Number, Loc.Culture, out parsed) ? parsed : (decimal?)null;
+            Value = Parse.TryDecimal(_text.Text, out parsed) ? parsed : (decimal?)null;
             _reading = false;
         }
 

@@ -9,9 +9,9 @@ namespace MireBex.Infrastructure
     public class LabelMedia
     {
         /// <summary>Widths a label printer takes (a 4-inch head is about 108 mm).</summary>
-        public const double MinWidth = 15, MaxWidth = 110;
+        private const double MinWidth = 15, MaxWidth = 110;
         /// <summary>Label lengths along the roll.</summary>
-        public const double MinLength = 10, MaxLength = 300;
+        private const double MinLength = 10, MaxLength = 300;
 
         public double Width { get; private set; }
         public double Height { get; private set; }

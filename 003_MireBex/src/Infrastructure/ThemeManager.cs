@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows;
 
 namespace MireBex.Infrastructure
@@ -9,8 +8,8 @@ namespace MireBex.Infrastructure
     /// </summary>
     public static class ThemeManager
     {
-        public const string Light = "Light";
-        public const string Dark = "Dark";
+        private const string Light = "Light";
+        private const string Dark = "Dark";
 
         private static ResourceDictionary _current;
 
@@ -28,11 +27,7 @@ namespace MireBex.Infrastructure
                 Source = new Uri($"/ElmeRen;component/Themes/{Current}.xaml", UriKind.Relative)
             };
             var merged = Application.Current.Resources.MergedDictionaries;
-            // The theme App.xaml merged at start-up is found by its file name.
-            var old = _current ?? merged.FirstOrDefault(d => d.Source != null
-                && (d.Source.OriginalString.EndsWith("/" + Light + ".xaml", StringComparison.OrdinalIgnoreCase)
-                    || d.Source.OriginalString.EndsWith("/" + Dark + ".xaml", StringComparison.OrdinalIgnoreCase)));
-            int index = old == null ? -1 : merged.IndexOf(old);
+            int index = _current == null ? -1 : merged.IndexOf(_current);
             if (index >= 0) merged[index] = dict;
             else merged.Add(dict);
             _current = dict;

@@ -10,7 +10,6 @@ namespace MireBex.Infrastructure
     {
         public static void Success(string message) => Show(message, ToastKind.Success);
         public static void Warning(string message) => Show(message, ToastKind.Warning);
-        public static void Info(string message) => Show(message, ToastKind.Info);
 
         public static void Error(string message, string title = null)
         {
