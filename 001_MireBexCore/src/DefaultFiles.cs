@@ -15,8 +15,8 @@ namespace MireBex.Core
         public static string Folder(string name) => Path.Combine(Root, name);
 
         /// <summary>
-        /// Every *.json in the folder, in file-name order. A file that cannot be read, is empty or
-        /// fails <paramref name="validate"/> is skipped and reported as "file: message".
+        /// Every *.json in the folder, in file-name order. A file that cannot be read or is empty
+        /// is skipped and reported as "file: message".
         /// </summary>
         public static List<T> Load<T>(string folder, List<string> errors, Func<T, string> validate = null) where T : class
         {
@@ -29,8 +29,6 @@ namespace MireBex.Core
                 {
                     var item = Json.Deserialize<T>(File.ReadAllText(path, Encoding.UTF8))
                         ?? throw new InvalidDataException("Empty file");
-                    var why = validate?.Invoke(item);
-                    if (why != null) throw new InvalidDataException(why);
                     list.Add(item);
                 }
                 catch (Exception x) { errors?.Add(Path.GetFileName(path) + ": " + x.Message); }

@@ -128,8 +128,6 @@ namespace MireBex.Core.Devices
 							ret.Add(byte.Parse(word.Substring(k, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
 					} else if (named >= 0) {
 						ret.Add((byte)named);
-					} else if (string.Equals(word, "DEL", StringComparison.OrdinalIgnoreCase)) {
-						ret.Add(0x7F);
 					} else {
 						throw new FormatException("Unknown token " + word + " (quote text, e.g. \"" + word + "\")");
 					}

@@ -123,10 +123,7 @@ namespace MireBex.Core.Devices
 				return fallback;
 			string Find(string key) => key == null ? null : texts.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
 			var neutral = language?.Split('-')[0];
-			return Find(language) ?? Find(neutral)
-					?? texts.FirstOrDefault(p => neutral != null && p.Key.StartsWith(neutral + "-", StringComparison.OrdinalIgnoreCase)).Value
-					?? Find("en") ?? texts.FirstOrDefault(p => p.Key.StartsWith("en-", StringComparison.OrdinalIgnoreCase)).Value
-					?? texts.Values.First();
+			return Find(language) ?? Find(neutral) ?? Find("en") ?? texts.Values.First();
 		}
 
 		/// <summary>A copy of the values with every missing field set to its default.</summary>

@@ -44,7 +44,7 @@ namespace MireBex.Core.Printing
         }
 
         /// <summary>The EAN/UPC check digit of the digits before it: weights 3, 1, 3, … from the right.</summary>
-        public static int CheckDigit(string digits)
+        private static int CheckDigit(string digits)
         {
             int sum = 0;
             for (int i = 0; i < digits.Length; i++)

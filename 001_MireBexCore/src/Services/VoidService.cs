@@ -56,11 +56,10 @@ namespace MireBex.Core.Services {
             if ( !q.ShiftId.IsBlank() ) where += " AND ShiftId = @ShiftId";
             if ( !q.Search.IsBlank() )
                 where += " AND (ProductName LIKE @like ESCAPE '!' OR OperatorName LIKE @like ESCAPE '!')";
-            // Limit and offset are clamped integers, so they can be written into the SQL.
-            string sql = "SELECT * FROM void_logs WHERE " + where + " ORDER BY CreatedAt LIMIT "
-                + Math.Max( 1, q.Limit ) + " OFFSET " + Math.Max( 0, q.Offset );
-            return _db.Run( cn => cn.Query<VoidLog>( sql,
-                new { q.From, q.To, q.ShiftId, like = q.Search.ToLikePattern() } ).AsList() );
+            string sql = "SELECT * FROM void_logs WHERE " + where + " ORDER BY CreatedAt LIMIT @limit OFFSET @offset";
+            return _db.Run( cn => cn.Query<VoidLog>( sql, new {
+                q.From, q.To, q.ShiftId, like = q.Search.ToLikePattern(),
+                limit = Math.Max( 1, q.Limit ), offset = Math.Max( 0, q.Offset ) } ).AsList() );
         }
 
 
