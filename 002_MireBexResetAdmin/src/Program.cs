@@ -155,7 +155,7 @@ namespace MireBex.ResetAdmin
         }
 
         /// <summary>The data directory: the path given as the sole argument wins; otherwise
-        /// the application's <c>DataDirectory</c> setting from <c>ElmeRen.exe.config</c> (else <c>ElletorRetail.exe.config</c>)
+        /// the application's <c>DataDirectory</c> setting from <c>ElmeRen.exe.config</c>
         /// next to this tool (the normal flat-folder layout); otherwise the per-machine
         /// default the application itself uses when that setting is empty.</summary>
         private static string ResolveDataDirectory(string[] args)
@@ -169,7 +169,6 @@ namespace MireBex.ResetAdmin
             try
             {
                 var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElmeRen.exe.config");
-                if (!File.Exists(config)) config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElletorRetail.exe.config");
                 if (File.Exists(config))
                 {
                     // The first add element with this key anywhere in the file is used.
