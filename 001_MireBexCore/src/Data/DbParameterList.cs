@@ -2,10 +2,29 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 
 namespace MireBex.Core.Data
 {
+    /// <summary>A named value for a command; binding reads only the name and the value.</summary>
+    public abstract class DbValueParameter : DbParameter
+    {
+        public override DbType DbType { get; set; } = DbType.String;
+        public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
+        public override bool IsNullable { get; set; }
+        public override string ParameterName { get; set; }
+        public override int Size { get; set; }
+        public override string SourceColumn { get; set; }
+        public override bool SourceColumnNullMapping { get; set; }
+        public override object Value { get; set; }
+
+        public override void ResetDbType()
+        {
+            DbType = DbType.String;
+        }
+    }
+
     /// <summary>The parameters of a command; names match without a leading prefix character and without case.</summary>
     public abstract class DbParameterList<T> : DbParameterCollection where T : DbParameter
     {
