@@ -198,7 +198,8 @@ public class CatalogJobTests
 
         var bytes = new ReceiptEncoder(new ProfileCatalog(null).Get("printer.raw"), 858).Encode(doc);
         Assert.Equal(new byte[] { 0x1B, 0x40 }, bytes.Take(2));
-        Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0, 0x1B, 0x70, 0, 25, 250 }, bytes.Skip(bytes.Length - 9));
+        // A cash sale's receipt ends with the cut: the drawer is opened once apart, never per copy.
+        Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0 }, bytes.Skip(bytes.Length - 4));
         Assert.Contains("Corner Shop", Encoding.ASCII.GetString(bytes));
     }
 

@@ -225,18 +225,25 @@ public class JobTests
         var s = Fixture.NewServices();
         var user = NewUser(s);
         var shift = s.Shifts.Open("T1", "Till 1", 100, user);
+        // 0.90 in (paid with 1.00), then 0.30 and 0.60 out as deposit returns: no cash sales.
         var cart = new Cart();
-        cart.Add(NewProduct(s, "1", 10.00m, 5));
-        s.Sales.Checkout(cart, new List<PaymentEntry> { new PaymentEntry { Method = "cash", Amount = 20 } }, user, shift.Id, "T1");
+        cart.Add(NewProduct(s, "1", 0.90m, 5));
+        s.Sales.Checkout(cart, new List<PaymentEntry> { new PaymentEntry { Method = "cash", Amount = 1 } }, user, shift.Id, "T1");
+        foreach (var deposit in new[] { 0.30m, 0.60m })
+        {
+            cart = new Cart();
+            cart.AddDepositReturn("Deposit return", deposit, 1, false);
+            s.Sales.Checkout(cart, new List<PaymentEntry>(), user, shift.Id, "T1");
+        }
         s.Shifts.AddMovement(shift.Id, "pay_in", 20, "", user);
         Assert.Equal("Error.ReasonRequired", Assert.Throws<BusinessException>(() => s.Shifts.AddMovement(shift.Id, "pay_out", 5, " ", user)).Message);
         s.Shifts.AddMovement(shift.Id, "pay_out", 5, "Milk", user);
 
         var report = s.Shifts.Report(shift.Id);
-        Assert.Equal((10m, 20m, 5m, 125m), (report.CashSales, report.PayIns, report.PayOuts, report.ExpectedCash));
-        var closed = s.Shifts.Close(shift.Id, 123, "short", user);
+        Assert.Equal((0m, 20m, 5m, 115m), (report.CashSales, report.PayIns, report.PayOuts, report.ExpectedCash));
+        var closed = s.Shifts.Close(shift.Id, 113, "short", user);
         Assert.Equal(-2m, closed.Shift.Difference);
-        Assert.Equal((125m, 123m), (s.Shifts.Get(shift.Id).ExpectedCash, s.Shifts.Get(shift.Id).CountedCash));
+        Assert.Equal((115m, 113m), (s.Shifts.Get(shift.Id).ExpectedCash, s.Shifts.Get(shift.Id).CountedCash));
         Assert.Null(s.Shifts.Current("T1"));
         Assert.Equal(100m, s.Shifts.LastFloat("T1"));
     }

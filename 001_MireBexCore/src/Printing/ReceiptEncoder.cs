@@ -57,7 +57,6 @@ namespace MireBex.Core.Printing
                 ms.WriteByte(0x0A);
             }
             W(Cmd("cut"));
-            if (document.OpenDrawer) W(Cmd("open"));
             return ms.ToArray();
         }
 

@@ -42,6 +42,7 @@ namespace MireBex.ViewModels
                 // 100/20+1, which is page 6, and that page begins with row 100.
                 _pageIndex = Clamp(first / value + 1);
                 RaisePropertyChanged("PageSize");
+                RaisePropertyChanged("PageCount");
                 RaisePropertyChanged("PageIndex");
                 Changed?.Invoke();
             }
@@ -50,7 +51,7 @@ namespace MireBex.ViewModels
         public int TotalCount
         {
             get { return _totalCount; }
-            private set { SetProperty(ref _totalCount, value); }
+            private set { if (SetProperty(ref _totalCount, value)) RaisePropertyChanged("PageCount"); }
         }
 
         /// <summary>

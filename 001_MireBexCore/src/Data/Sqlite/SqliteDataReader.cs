@@ -135,6 +135,9 @@ namespace MireBex.Core.Data.Sqlite
                     break;
             }
             var type = GetFieldType(ordinal);
+            // A REAL (a SUM of DECIMAL(18,8) values) is rounded to the schema's 8 places, so float
+            // dust such as 1.1e-16 reads as 0.
+            if (raw is double real && type == typeof(decimal)) return Math.Round((decimal)real, 8);
             if (raw.GetType() == type) return raw;
             // DateTime text is in SqliteConnection.DateTimeFormat, which invariant parsing reads.
             return Convert.ChangeType(raw, type, CultureInfo.InvariantCulture);

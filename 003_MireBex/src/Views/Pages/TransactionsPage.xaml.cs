@@ -53,8 +53,8 @@ namespace MireBex.Views.Pages
         private void OnReprint(object sender, RoutedEventArgs e)
         {
             var sale = (Sale)((FrameworkElement)sender).DataContext;
-            // Prints from the Sale as last loaded into the list, without fetching it again.
-            ReceiptService.PrintSale(sale, reprint: true);
+            // The list holds the header and payments only; the receipt needs the whole sale.
+            ReceiptService.PrintSale(AppHost.Services.Sales.Get(sale.Id), reprint: true);
         }
     }
 }
