@@ -179,7 +179,7 @@ public class CatalogJobTests
         var sale = s.Sales.Checkout(cart, new[] { new PaymentEntry { Method = "cash", Amount = 20 } }, Anna, shift.Id, "T1");
         var refund = s.Sales.Refund(sale.Id, new[] { new RefundLine { SaleItemId = sale.Items[0].Id, Quantity = 1 } }, "cash", null, Anna, shift.Id, "T1");
 
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N"))).FullName;
+        var folder = Fixture.NewFolder();
         File.WriteAllText(Path.Combine(folder, "receipt.sale.json"), "{\"id\":\"receipt.sale\",\"lines\":[{\"text\":\"{sale.typo}\"}]}");
         var templates = new ReceiptTemplateCatalog(folder, null);
         Assert.EndsWith("unknown field \"sale.typo\"", Assert.Single(templates.Errors));
@@ -227,7 +227,7 @@ public class CatalogJobTests
         };
         Assert.Null(PromotionFor(s.Products.Get(nuts.Id)));
 
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N"))).FullName;
+        var folder = Fixture.NewFolder();
         File.WriteAllText(Path.Combine(folder, "label.price.json"),
             "{\"id\":\"label.price\",\"elements\":[{\"type\":\"text\",\"text\":\"{product.price}\",\"x\":0,\"y\":0,\"w\":1,\"h\":1,\"size\":0.5}]}");
         var catalog = new LabelTemplateCatalog(folder);
@@ -248,8 +248,7 @@ public class CatalogJobTests
     {
         var s = Fixture.NewServices();
         s.Products.Save(new Product { Name = "Kept", Price = 1 });
-        string Temp(string ext) => Path.Combine(Path.GetTempPath(), "elletor_" + Guid.NewGuid().ToString("N") + ext);
-        string copy = Temp(".db"), zip = Temp(".zip");
+        string copy = Fixture.TempPath(".db"), zip = Fixture.TempPath(".zip");
         s.Db.BackupTo(copy);
         using (var output = File.Create(zip))
         using (var writer = new ZipWriter(output, "s3cret"))
@@ -259,16 +258,18 @@ public class CatalogJobTests
         }
         s.Products.Save(new Product { Name = "Later", Price = 2 });
 
-        var restored = Temp(".db");
+        var restored = Fixture.TempPath(".db");
         using (var input = File.OpenRead(zip))
         using (var reader = new ZipReader(input))
         {
-            Assert.True(reader.IsEncrypted);
+            Assert.True(reader.IsEncrypted && reader.CheckPassword("s3cret"));
             Assert.False(reader.CheckPassword("secret"));
-            var entry = reader.Entries.Single(e => e.Name.EndsWith(".db", StringComparison.OrdinalIgnoreCase));
+            var entry = Assert.Single(reader.Entries);
+            Assert.EndsWith(".db", entry.Name, StringComparison.OrdinalIgnoreCase);
             Assert.False(Assert.Throws<ZipPasswordException>(() => reader.ExtractToFile(entry, restored, "secret")).Required);
             reader.ExtractToFile(entry, restored, "s3cret");
         }
+        Assert.Equal(File.ReadAllBytes(copy), File.ReadAllBytes(restored));
         s.Db.RestoreFrom(restored);
         Assert.Equal("Kept", Assert.Single(s.Products.Find(new ProductQuery())).Name);
     }
@@ -276,9 +277,7 @@ public class CatalogJobTests
     [Fact]
     public void StoreSettingsAreSavedReloadedAndUsedByTheNextSale()
     {
-        var db = Fixture.NewDatabase();
-        var s = new PosServices(db);
-        s.Settings.Reload();
+        var s = Fixture.NewServices();
         var edit = Json.Deserialize<StoreSettings>(Json.Serialize(s.Settings.Store));
         edit.StoreName = "Corner Shop";
         edit.CurrencyCode = "CHF";
@@ -291,7 +290,7 @@ public class CatalogJobTests
         s.Settings.SaveStore(edit);
         Assert.Equal("{YEAR}POS-{SEQ}", edit.OrderNumberFormat);
 
-        var other = new PosServices(Database.ForSqliteFile(db.FilePath));
+        var other = new PosServices(Database.ForSqliteFile(s.Db.FilePath));
         var back = other.Settings.Store;
         Assert.Equal(("Corner Shop", "CHF", true, "{YEAR}POS-{SEQ}", 3), (back.StoreName, back.CurrencyCode, back.PricesIncludeTax, back.OrderNumberFormat, back.OrderNumberDigits));
         Assert.Equal(edit.TaxRates.Select(r => r.Id + r.Name + r.Rate + r.IsDefault), back.TaxRates.Select(r => r.Id + r.Name + r.Rate + r.IsDefault));

@@ -118,7 +118,7 @@ public class DeviceTests
         public readonly ProfileCatalog Catalog;
         public readonly DeviceFactory Factory;
         readonly Dictionary<string, IDevice> _devices = new();
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N"));
+        readonly string _dir = Fixture.TempPath();
 
         public Till(params (string Role, string Profile, Dictionary<string, string> Values)[] roles)
         {

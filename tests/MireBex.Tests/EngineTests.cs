@@ -133,26 +133,6 @@ public class EngineTests
     }
 
     [Fact]
-    public void PasswordZipReadsBackAndRefusesAWrongPassword()
-    {
-        var db = Fixture.NewDatabase();
-        var zip = new MemoryStream();
-        using (var writer = new ZipWriter(zip, "Backup#1"))
-        {
-            writer.AddFile("mirebex.db", db.FilePath);
-            writer.Finish();
-        }
-
-        using var reader = new ZipReader(new MemoryStream(zip.ToArray()));
-        var entry = Assert.Single(reader.Entries);
-        Assert.True(reader.IsEncrypted && reader.CheckPassword("Backup#1"));
-        var copy = db.FilePath + ".restored";
-        reader.ExtractToFile(entry, copy, "Backup#1");
-        Assert.Equal(File.ReadAllBytes(db.FilePath), File.ReadAllBytes(copy));
-        Assert.False(Assert.Throws<ZipPasswordException>(() => reader.ExtractToFile(entry, copy, "backup#1")).Required);
-    }
-
-    [Fact]
     public void PasswordHashVerifiesOnlyItsOwnPassword()
     {
         var hash = PasswordHasher.Hash("s3cret");

@@ -16,10 +16,15 @@ public static class Fixture
     /// <summary>A new local database file with every migration applied, as the app creates it.</summary>
     public static Database NewDatabase()
     {
-        var path = Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N") + ".db");
+        var path = TempPath(".db");
         Database.CreateFile(path);
         return Database.ForSqliteFile(path);
     }
 
     public static PosServices NewServices() => new PosServices(NewDatabase());
+
+    /// <summary>A new, unused path in the temporary folder.</summary>
+    public static string TempPath(string suffix = "") => Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N") + suffix);
+
+    public static string NewFolder() => Directory.CreateDirectory(TempPath()).FullName;
 }

@@ -138,7 +138,7 @@ public class MySqlTests
         var (_, protectedPassword) = Run("csharp", null, "-r:System.Security", "-e",
             $"print(Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(\"{s.Password}\"), " +
             "System.Text.Encoding.UTF8.GetBytes(\"ElmeRen MySQL password\"), System.Security.Cryptography.DataProtectionScope.CurrentUser)))");
-        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mirebex-" + Guid.NewGuid().ToString("N"))).FullName;
+        var folder = Fixture.NewFolder();
         File.WriteAllText(Path.Combine(folder, "mysql.json"),
             $"{{\"Host\":\"{s.Host}\",\"Port\":{s.Port},\"Database\":\"{s.Database}\",\"User\":\"{s.User}\",\"PasswordProtected\":\"{protectedPassword.Trim()}\",\"Ssl\":\"{s.Ssl}\"}}");
 
