@@ -131,7 +131,6 @@ namespace MireBex.Core.Data.MySql
         /// <summary>The server's error number for an error it reported, 0 for anything else.</summary>
         static Exception Wrap(Exception ex)
         {
-            if (ex is MySqlException) return ex;
             var mx = ex as MC.MySqlException;
             // Errors from the server always carry an SQL state; the client's own (cannot connect,
             // timeout, socket, TLS) do not.

@@ -192,7 +192,6 @@ ELLETOR_API int32_t elletor_activate(const char *name, const char *email, const 
     (void)name; (void)email; (void)key;
     if (out != NULL && cap > 0) {
         size_t n = sizeof reason - 1 < (size_t)cap - 1 ? sizeof reason - 1 : (size_t)cap - 1;
-        while (n > 0 && (reason[n] & 0xC0) == 0x80) n--;  /* cut at a UTF-8 boundary */
         memcpy(out, reason, n);
         out[n] = '\0';
     }

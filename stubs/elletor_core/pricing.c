@@ -176,19 +176,26 @@ static cJSON **elems(ctx *c, cJSON *o, const char *k, int *n)
     return v;
 }
 
+/* The comma list's item that starts at p, trimmed to [*a, *b); returns the comma after it or the end. */
+static const char *list_item(const char *p, const char **a, const char **b)
+{
+    const char *e = strchr(p, ',');
+    if (e == NULL) e = p + strlen(p);
+    for (*a = p, *b = e; *a < *b && isws(**a); (*a)++) {}
+    while (*b > *a && isws((*b)[-1])) (*b)--;
+    return e;
+}
+
 /* Whether id is an item of the comma list (items trimmed, exact match; an empty id never matches). */
 static int in_list(const char *list, const char *id)
 {
     size_t n = id ? strlen(id) : 0;
     if (list == NULL || n == 0) return 0;
-    for (const char *p = list;; p++) {
-        const char *e = strchr(p, ','), *a = p, *b;
-        if (e == NULL) e = p + strlen(p);
-        for (b = e; a < b && isws(*a); a++) {}
-        while (b > a && isws(b[-1])) b--;
+    for (const char *p = list, *a, *b;;) {
+        const char *e = list_item(p, &a, &b);
         if ((size_t)(b - a) == n && memcmp(a, id, n) == 0) return 1;
         if (*e == '\0') return 0;
-        p = e;
+        p = e + 1;
     }
 }
 
@@ -571,10 +578,7 @@ static void refund(ctx *c)
                 net = sub(c, sub(c, lt, ds), incl ? tx : 0);
                 /* the item's codes, looked up in the original tax lines */
                 for (const char *p = x->codes; p != NULL && *p; ) {
-                    const char *e = strchr(p, ','), *a = p, *b;
-                    if (e == NULL) e = p + strlen(p);
-                    for (b = e; a < b && isws(*a); a++) {}
-                    while (b > a && isws(b[-1])) b--;
+                    const char *a, *b, *e = list_item(p, &a, &b);
                     for (int k = 0; k < no && a < b; k++)
                         if (O[k].code != NULL && strlen(O[k].code) == (size_t)(b - a) && !memcmp(O[k].code, a, (size_t)(b - a))) {
                             int dup = 0;

@@ -11,6 +11,17 @@ namespace MireBex.Core.Data
     {
         public override object this[int ordinal] => GetValue(ordinal);
         public override object this[string name] => GetValue(GetOrdinal(name));
+        public override int Depth => 0;
+
+        /// <summary>The exact name first, then one that differs only in case.</summary>
+        public override int GetOrdinal(string name)
+        {
+            for (var i = 0; i < FieldCount; i++)
+                if (GetName(i) == name) return i;
+            for (var i = 0; i < FieldCount; i++)
+                if (string.Equals(GetName(i), name, StringComparison.OrdinalIgnoreCase)) return i;
+            throw new IndexOutOfRangeException(name);
+        }
 
         public override bool GetBoolean(int ordinal) => Convert.ToBoolean(GetValue(ordinal), CultureInfo.InvariantCulture);
         public override byte GetByte(int ordinal) => Convert.ToByte(GetValue(ordinal), CultureInfo.InvariantCulture);

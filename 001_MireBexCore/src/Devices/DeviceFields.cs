@@ -106,8 +106,7 @@ namespace MireBex.Core.Devices
 		/// <summary>The setup of a role with this profile; values missing from the saved ones take the field defaults.</summary>
 		public static DeviceSetup Setup(string role, DeviceProfile profile, IDictionary<string, string> values = null)
 		{
-			var saved = values == null ? null : new Dictionary<string, string>(values, StringComparer.OrdinalIgnoreCase);
-			return new DeviceSetup(role, profile, SettingFields.Merge(For(profile), saved));
+			return new DeviceSetup(role, profile, SettingFields.Merge(For(profile), values));
 		}
 	}
 
@@ -127,7 +126,7 @@ namespace MireBex.Core.Devices
 		}
 
 		/// <summary>A copy of the values with every missing field set to its default.</summary>
-		public static Dictionary<string, string> Merge(List<SettingField> fields, Dictionary<string, string> values)
+		public static Dictionary<string, string> Merge(List<SettingField> fields, IDictionary<string, string> values)
 		{
 			var ret = new Dictionary<string, string>(values ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
 			foreach (var f in fields ?? new List<SettingField>())

@@ -16,7 +16,7 @@ namespace MireBex.Core.Devices
 			_encoder = new ReceiptEncoder(setup.Profile, codePage);
 			Measure = TextMeasure.ForCodePage(codePage);
 		}
-		public int Columns			=> Setup.Int("columns", ReceiptDocument.ColumnsFor(80));
+		public int Columns			=> ReceiptPrinters.ColumnsOf(Setup);
 		public TextMeasure Measure	{get;}
 		public bool AutoPrint		=> Setup.Bool("autoPrint", true);
 		public int Copies			=> Math.Max(1, Setup.Int("copies", 1));
@@ -28,10 +28,9 @@ namespace MireBex.Core.Devices
 			var data = _encoder.Encode(receipt);
 			Post(() => Send(data));
 		}
-		/// <summary>The profile's "open" command, else the standard ESC p pulse on pin 2.</summary>
 		public void OpenDrawer()
 		{
-			var data = CommandTemplate.Build(Setup.Profile.Command("open") ?? "1B 70 00 19 FA");
+			var data = _encoder.OpenDrawer();
 			Post(() => Send(data));
 		}
 		public void SendRaw(byte[] data)

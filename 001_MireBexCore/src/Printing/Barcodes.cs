@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using MireBex.Core.Pricing;
 
 namespace MireBex.Core.Printing
 {
@@ -38,18 +39,9 @@ namespace MireBex.Core.Printing
             if (string.IsNullOrEmpty(code)) return null;
             bool digits = code.All(c => c >= '0' && c <= '9');
             if (digits && (code.Length == 8 || code.Length == 12 || code.Length == 13)
-                && CheckDigit(code.Substring(0, code.Length - 1)) == code[code.Length - 1] - '0')
+                && ScaleBarcode.IsValidEan13(code.PadLeft(13, '0')))
                 return code.Length == 8 ? Ean8(code) : Ean13(code.PadLeft(13, '0'), code);
             return Code128(code, digits);
-        }
-
-        /// <summary>The EAN/UPC check digit of the digits before it: weights 3, 1, 3, … from the right.</summary>
-        private static int CheckDigit(string digits)
-        {
-            int sum = 0;
-            for (int i = 0; i < digits.Length; i++)
-                sum += (digits[digits.Length - 1 - i] - '0') * (i % 2 == 0 ? 3 : 1);
-            return (10 - sum % 10) % 10;
         }
 
         private static string R(int d) => new string(L[d].Select(c => c == '0' ? '1' : '0').ToArray());

@@ -60,6 +60,9 @@ namespace MireBex.Core.Printing
             return ms.ToArray();
         }
 
+        /// <summary>The profile's "open" command, else the standard ESC p pulse on pin 2.</summary>
+        public byte[] OpenDrawer() => Cmd("open");
+
         private byte[] Cmd(string name)
         {
             var t = _profile?.Command(name);

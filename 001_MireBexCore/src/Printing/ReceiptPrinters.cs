@@ -1,7 +1,6 @@
 using MireBex.Core.Devices;
-using MireBex.Core.Printing;
 
-namespace MireBex.Devices
+namespace MireBex.Core.Printing
 {
     public static class ReceiptPrinters
     {

@@ -290,8 +290,10 @@ namespace MireBex.Core.Services
             // Kategori önbelleği satır içinde yeniden okunmasın: var olmayan "Gıda" 400 satırda
             // dörtyüz kez sorgu demekti. Önbellek transaction'ın GÖRDÜĞÜ veri için; geri alınan satırın
             // girdisi çağıranda silinir.
-            var categories = new CategoryService(_db).GetAll(false)
+            // Names that differ only in case are one category: the first one found.
+            static Dictionary<string, Category> ByName(IEnumerable<Category> all) => all
                 .GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            var categories = ByName(new CategoryService(_db).GetAll(false));
 
             _db.InTransaction((cn, tx) =>
             {
@@ -300,7 +302,7 @@ namespace MireBex.Core.Services
                 result = new ImportResult();
                 // Reloaded inside the transaction so the cache reflects exactly what this
                 // transaction sees.
-                categories = cn.Query<Category>("SELECT * FROM categories", transaction: tx).GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+                categories = ByName(cn.Query<Category>("SELECT * FROM categories", transaction: tx));
                 for (int r = 1; r < table.Count; r++)
                 {
                     var row = table[r];

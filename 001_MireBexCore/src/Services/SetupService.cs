@@ -63,9 +63,9 @@ namespace MireBex.Core.Services {
             _settings.SaveStore( request.Store );
             new UserService( _db ).Save( admin );
 
-            // A blank type or "none" leaves the catalog empty; any other value is tried as a store
-            // type id, and an unknown id seeds nothing (see SeedSampleCatalog).
-            if ( !request.StoreType.IsBlank() && request.StoreType != "none" )
+            // Any value other than "none" is tried as a store type id; an unknown id seeds nothing
+            // (see SeedSampleCatalog).
+            if ( request.StoreType != "none" )
                 SeedSampleCatalog( request.StoreType, request.SampleLanguage,
                     request.AlcoholAge, admin );
 

@@ -38,12 +38,7 @@ namespace MireBex.Infrastructure
         }
 
         /// <summary>Opens and upgrades the local database; a pre-upgrade copy goes to the backup folder.</summary>
-        public static Database OpenLocalDatabase()
-        {
-            var db = Database.ForSqliteFile(DatabaseFile);
-            db.Migrate(BackupService.LocalFolder);
-            return db;
-        }
+        public static Database OpenLocalDatabase() => Pro.DataImport.OpenLocal();
 
         public static void UseDatabase(Database db)
         {

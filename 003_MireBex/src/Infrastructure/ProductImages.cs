@@ -35,13 +35,7 @@ namespace MireBex.Infrastructure
             }
             else
             {
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                bitmap.UriSource = new Uri(Path.GetFullPath(path));
-                bitmap.EndInit();
-                image = bitmap;
+                image = ReadBitmap(path, 0);
             }
             double scale = Math.Min(1.0, (double)MaxSize / Math.Max(image.PixelWidth, image.PixelHeight));
             if (scale < 1.0) image = new TransformedBitmap(image, new ScaleTransform(scale, scale));
@@ -87,6 +81,19 @@ namespace MireBex.Infrastructure
             ex is NotSupportedException || ex is FileFormatException
                 ? Loc.T("Products.ImageUnsupported") : Loc.Error(ex);
 
+        /// <summary>Reads the file at once, not through WPF's image cache, at the decode width (0 = full size).</summary>
+        private static BitmapImage ReadBitmap(string file, int decodeWidth)
+        {
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit();
+            bitmap.CacheOption = BitmapCacheOption.OnLoad;
+            bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+            if (decodeWidth > 0) bitmap.DecodePixelWidth = decodeWidth;
+            bitmap.UriSource = new Uri(Path.GetFullPath(file));
+            bitmap.EndInit();
+            return bitmap;
+        }
+
         /// <summary>Loads a stored picture at the given decode width (0 = full size); null when missing or unreadable.</summary>
         public static BitmapSource Load(string path, int decodeWidth)
         {
@@ -95,13 +102,7 @@ namespace MireBex.Infrastructure
             {
                 var full = FullPath(path);
                 if (!File.Exists(full)) return null;
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                if (decodeWidth > 0) bitmap.DecodePixelWidth = decodeWidth;
-                bitmap.UriSource = new Uri(Path.GetFullPath(full));
-                bitmap.EndInit();
+                var bitmap = ReadBitmap(full, decodeWidth);
                 bitmap.Freeze();
                 return bitmap;
             }

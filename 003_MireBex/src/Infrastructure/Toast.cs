@@ -11,11 +11,11 @@ namespace MireBex.Infrastructure
         public static void Success(string message) => Show(message, ToastKind.Success);
         public static void Warning(string message) => Show(message, ToastKind.Warning);
 
-        public static void Error(string message, string title = null)
+        public static void Error(string message)
         {
             var main = MainWindow.Current;
             if (main != null) main.ShowToast(message, ToastKind.Error);
-            else Prompt.Error(message, title);
+            else Prompt.Error(message);
         }
 
         private static void Show(string message, ToastKind kind)

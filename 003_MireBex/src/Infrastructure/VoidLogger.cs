@@ -12,20 +12,24 @@ namespace MireBex.Infrastructure
     {
         public static void PriceChange(CartLine line, decimal oldPrice, decimal newPrice)
         {
-            Write("price_change", line, line.Quantity, oldPrice, Money.Round((oldPrice - newPrice) * line.Quantity));
+            Write("price_change", line, line.Quantity, oldPrice, Money.Round((oldPrice - newPrice) * line.Quantity), Register.CurrentShiftId);
         }
 
-        public static void Line(string kind, CartLine line, decimal quantity)
-        {
-            Write(kind, line, quantity, line.UnitPrice, Money.Round(line.UnitPrice * quantity));
-        }
+        public static void Line(string kind, CartLine line, decimal quantity) => Line(kind, line, quantity, Register.CurrentShiftId);
 
         public static void Lines(string kind, IEnumerable<CartLine> lines)
         {
-            foreach (var line in lines) Line(kind, line, line.Quantity);
+            // The open shift is looked up once for the whole cart.
+            var shiftId = Register.CurrentShiftId;
+            foreach (var line in lines) Line(kind, line, line.Quantity, shiftId);
         }
 
-        private static void Write(string kind, CartLine line, decimal quantity, decimal unitPrice, decimal amount)
+        private static void Line(string kind, CartLine line, decimal quantity, string shiftId)
+        {
+            Write(kind, line, quantity, line.UnitPrice, Money.Round(line.UnitPrice * quantity), shiftId);
+        }
+
+        private static void Write(string kind, CartLine line, decimal quantity, decimal unitPrice, decimal amount, string shiftId)
         {
             AppHost.Services.Voids.Add(new VoidLog
             {
@@ -37,7 +41,7 @@ namespace MireBex.Infrastructure
                 Amount = amount,
                 OperatorId = AppHost.CurrentUser?.Id,
                 OperatorName = AppHost.CurrentUser?.Name,
-                ShiftId = Register.CurrentShiftId,
+                ShiftId = shiftId,
                 TerminalId = Register.TerminalId,
                 TerminalName = Register.TerminalName,
             });

@@ -98,17 +98,8 @@ namespace MireBex.Core.Data.MySql
         public override bool HasRows => _rows.Count > 0;
         public override bool IsClosed => _closed;
         public override int RecordsAffected => (int)Math.Min(int.MaxValue, _recordsAffected);
-        public override int Depth => 0;
 
         public override string GetName(int ordinal) => _names[ordinal];
-
-        public override int GetOrdinal(string name)
-        {
-            int i = Array.IndexOf(_names, name);
-            if (i < 0) i = Array.FindIndex(_names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
-            if (i < 0) throw new IndexOutOfRangeException(name);
-            return i;
-        }
 
         public override Type GetFieldType(int ordinal) => TagTypes[_tags[ordinal]];
         public override string GetDataTypeName(int ordinal) => GetFieldType(ordinal).Name;
@@ -128,12 +119,6 @@ namespace MireBex.Core.Data.MySql
             if (_closed) return;
             _closed = true;
             if (_closeConnection) _connection.Close();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) Close();
-            base.Dispose(disposing);
         }
     }
 }

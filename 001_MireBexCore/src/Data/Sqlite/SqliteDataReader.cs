@@ -68,18 +68,8 @@ namespace MireBex.Core.Data.Sqlite
         public override bool HasRows => _hasRows;
         public override bool IsClosed => _statements == null;
         public override int RecordsAffected => _changes;
-        public override int Depth => 0;
 
         public override string GetName(int ordinal) => SqliteNative.Uni(SqliteNative.sqlite3_column_name16(Stmt, ordinal));
-
-        public override int GetOrdinal(string name)
-        {
-            for (var i = 0; i < FieldCount; i++)
-                if (GetName(i) == name) return i;
-            for (var i = 0; i < FieldCount; i++)
-                if (string.Equals(GetName(i), name, StringComparison.OrdinalIgnoreCase)) return i;
-            throw new IndexOutOfRangeException(name);
-        }
 
         public override string GetDataTypeName(int ordinal) =>
             SqliteNative.Uni(SqliteNative.sqlite3_column_decltype16(Stmt, ordinal)) ?? GetFieldType(ordinal).Name;
@@ -160,12 +150,6 @@ namespace MireBex.Core.Data.Sqlite
             _statements = null;
             _types = new Type[0];
             if (_closeConnection) _connection.Close();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) Close();
-            base.Dispose(disposing);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace MireBex.Views.Settings
 
             foreach (var c in _edit.ForeignCurrencies)
             {
-                _rows.Add(new CurrencyRow { Code = c.Code, Rate = c.Rate.ToString("0.######", Loc.Culture), Enabled = c.Enabled });
+                _rows.Add(new CurrencyRow { Code = c.Code, Rate = Parse.Format(c.Rate, 6), Enabled = c.Enabled });
             }
             CurrencyList.ItemsSource = _rows;
             _rows.CollectionChanged += (s, e) => UpdateEmpty();

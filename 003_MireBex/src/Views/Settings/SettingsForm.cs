@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using MireBex.Core.Devices;
+using MireBex.Core.Services;
 using MireBex.Infrastructure;
 
 namespace MireBex.Views.Settings
@@ -133,20 +134,40 @@ namespace MireBex.Views.Settings
                 case "pair":
                     return PairEditor(field, value);
                 default:
-                {
-                    var box = new TextBox { Text = value ?? "" };
-                    box.TextChanged += (s, e) => RaiseChanged();
-                    _readers[field.Key] = () => box.Text.Trim().Length == 0 ? null : box.Text.Trim();
-                    return box;
-                }
+                    return TextEditor(field, value);
             }
+        }
+
+        /// <summary>A text box; a blank one reads as no value.</summary>
+        private TextBox TextEditor(SettingField field, string value)
+        {
+            var box = new TextBox { Text = value ?? "" };
+            box.TextChanged += (s, e) => RaiseChanged();
+            _readers[field.Key] = () => box.Text.NullIfBlank();
+            return box;
+        }
+
+        private static Button SideButton(string text) =>
+            new Button { Content = text, Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
+
+        /// <summary>The editor with its button on the right, and the given notes under both.</summary>
+        private static StackPanel WithButton(FrameworkElement box, Button button, params UIElement[] below)
+        {
+            var line = new DockPanel();
+            DockPanel.SetDock(button, Dock.Right);
+            line.Children.Add(button);
+            line.Children.Add(box);
+            var panel = new StackPanel();
+            panel.Children.Add(line);
+            foreach (var element in below) panel.Children.Add(element);
+            return panel;
         }
 
         /// <summary>An editable list filled by the lookup; a value typed by hand is kept as it is.</summary>
         private FrameworkElement LookupEditor(SettingField field, string value)
         {
             var box = new ComboBox { IsEditable = true, DisplayMemberPath = "Value", SelectedValuePath = "Key", Text = value ?? "" };
-            var refresh = new Button { Content = Loc.T("Common.Refresh"), Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
+            var refresh = SideButton(Loc.T("Common.Refresh"));
             var status = Note("");
             status.Visibility = Visibility.Collapsed;
 
@@ -178,25 +199,17 @@ namespace MireBex.Views.Settings
             _readers[field.Key] = () =>
             {
                 if (box.SelectedItem is KeyValuePair<string, string> item && item.Value == box.Text) return item.Key;
-                return box.Text.Trim().Length == 0 ? null : box.Text.Trim();
+                return box.Text.NullIfBlank();
             };
             _loads.Add(new KeyValuePair<string, Action>(field.Lookup, Load));
-
-            var line = new DockPanel();
-            DockPanel.SetDock(refresh, Dock.Right);
-            line.Children.Add(refresh);
-            line.Children.Add(box);
-            var panel = new StackPanel();
-            panel.Children.Add(line);
-            panel.Children.Add(status);
-            return panel;
+            return WithButton(box, refresh, status);
         }
 
         /// <summary>The value a pairing returns; the pairing shows its code while it waits and can be cancelled.</summary>
         private FrameworkElement PairEditor(SettingField field, string value)
         {
-            var box = new TextBox { Text = value ?? "" };
-            var button = new Button { Content = Loc.T("Field.Pair"), Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2) };
+            var box = TextEditor(field, value);
+            var button = SideButton(Loc.T("Field.Pair"));
             var code = new TextBlock { FontSize = 24, FontWeight = FontWeights.SemiBold, Visibility = Visibility.Collapsed };
             var status = Note("");
             CancellationTokenSource running = null;
@@ -234,18 +247,7 @@ namespace MireBex.Views.Settings
                     button.Content = Loc.T("Field.Pair");
                 }
             };
-            box.TextChanged += (s, e) => RaiseChanged();
-            _readers[field.Key] = () => box.Text.Trim().Length == 0 ? null : box.Text.Trim();
-
-            var line = new DockPanel();
-            DockPanel.SetDock(button, Dock.Right);
-            line.Children.Add(button);
-            line.Children.Add(box);
-            var panel = new StackPanel();
-            panel.Children.Add(line);
-            panel.Children.Add(code);
-            panel.Children.Add(status);
-            return panel;
+            return WithButton(box, button, code, status);
         }
     }
 }
