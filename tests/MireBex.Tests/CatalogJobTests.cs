@@ -55,6 +55,10 @@ public class CatalogJobTests
         var back = other.Products.FindByScan(cola.Barcode);
         Assert.Equal(("Drinks", 1.99m, 12m, cola.TaxRateIds), (back.CategoryName, back.Price, back.Stock, back.TaxRateIds));
         Assert.False(other.Products.Find(new ProductQuery { Search = "chi" }).Single().Active);
+        // A blank name cell keeps the existing product's name.
+        result = other.Products.ImportCsv("name,barcode,price\n,4000000000017,2.49\n", true, other.Inventory, Anna, other.Settings.Store.TaxRates);
+        Assert.Equal((1, 0), (result.Updated, result.Failed));
+        Assert.Equal(("Cola", 2.49m), (other.Products.FindByScan(cola.Barcode).Name, other.Products.FindByScan(cola.Barcode).Price));
 
         s.Categories.Delete(drinks.Id);
         s.Products.Delete(chips.Id);
@@ -201,6 +205,8 @@ public class CatalogJobTests
         // A cash sale's receipt ends with the cut: the drawer is opened once apart, never per copy.
         Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0 }, bytes.Skip(bytes.Length - 4));
         Assert.Contains("Corner Shop", Encoding.ASCII.GetString(bytes));
+        // A double-width character in a one-column field takes a line of its own.
+        Assert.Equal(new[] { "中", "a" }, TextMeasure.ForCodePage(936).Wrap("中a", 1).Take(3));
     }
 
     [Fact]

@@ -88,6 +88,15 @@ public class MySqlTests
         Assert.Equal(new { Rate = 7.5m, Base = 7.05m }, new { tax.Rate, tax.Base });
         Assert.Equal(sale.TaxAmount, tax.Amount);
         Assert.Equal(7m, pos.Products.Get(tea.Id).Stock);
+
+        // A transaction reads a row alike twice while another connection changes it in between.
+        pos.Db.InTransaction((cn, tx) =>
+        {
+            string Name() => cn.ExecuteScalar<string>("SELECT Name FROM products WHERE Id = @Id", new { tea.Id }, tx);
+            var first = Name();
+            Database.ForMySql(Settings).Run(other => other.Execute("UPDATE products SET Name = 'Green tea' WHERE Id = @Id", new { tea.Id }));
+            Assert.Equal(first, Name());
+        });
     }
 
     [Fact]

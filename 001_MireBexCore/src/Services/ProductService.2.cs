@@ -370,7 +370,7 @@ namespace MireBex.Core.Services
             var p = existing ?? new Product();
             // A missing or empty name leaves the existing name; for a new product Save then
             // rejects it as required.
-            if (name != null) p.Name = name;
+            if (!name.IsBlank()) p.Name = name;
             // A present but blank cell clears the barcode or code, while a missing column keeps
             // it.
             if (CellAt("barcode") != null) p.Barcode = barcode;

@@ -162,12 +162,13 @@ namespace MireBex.Core.Data.MySql
             // Dispose.
             if (CurrentTransaction != null) throw new InvalidOperationException("MySQL does not support nested transactions.");
             // The level must be set before START TRANSACTION to apply to it. Every level other
-            // than the two named ones, including RepeatableRead, runs as READ COMMITTED.
+            // than the three named ones, Unspecified included, runs as REPEATABLE READ.
             switch (isolationLevel)
             {
                 case System.Data.IsolationLevel.ReadUncommitted: Execute("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED"); break;
+                case System.Data.IsolationLevel.ReadCommitted: Execute("SET TRANSACTION ISOLATION LEVEL READ COMMITTED"); break;
                 case System.Data.IsolationLevel.Serializable: Execute("SET TRANSACTION ISOLATION LEVEL SERIALIZABLE"); break;
-                default: Execute("SET TRANSACTION ISOLATION LEVEL READ COMMITTED"); break;
+                default: Execute("SET TRANSACTION ISOLATION LEVEL REPEATABLE READ"); break;
             }
             Execute("START TRANSACTION");
             return CurrentTransaction = new MySqlTransaction(this);
