@@ -323,7 +323,8 @@ namespace MireBex.Infrastructure
             {
                 using (var server = new LocalPrintServer())
                 {
-                    var queue = server.GetPrintQueues().FirstOrDefault(q => q.FullName == printerName || q.Name == printerName);
+                    var queue = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+                                      .FirstOrDefault(q => q.FullName == printerName || q.Name == printerName);
                     // When no queue matches, the name is ignored and the default printer stays
                     // selected.
                     if (queue != null) dialog.PrintQueue = queue;

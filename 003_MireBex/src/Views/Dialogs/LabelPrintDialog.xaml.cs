@@ -138,7 +138,7 @@ namespace MireBex.Views.Dialogs
         void OnSearchChanged(object sender, TextChangedEventArgs e)
         {
             var text = SearchBox.Text.Trim();
-            if (text.Length == 0) { ResultsPopup.IsOpen = false; return; }
+            if (text.Length == 0) { Results.ItemsSource = null; ResultsPopup.IsOpen = false; return; }
             // Results are ranked by how well the name matches, then by name, and capped at 30.
             var results = _catalog.Where(p => p.Name.ContainsIgnoreCase(text) || p.Barcode.ContainsIgnoreCase(text) || p.Code.ContainsIgnoreCase(text))
                 .OrderBy(p => Relevance(p.Name, text)).ThenBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).Take(30).ToList();

@@ -149,7 +149,11 @@ namespace MireBex.Views.Dialogs
 
         private void OnSave(object sender, RoutedEventArgs e)
         {
-            if (_parsed == null) return;
+            // An edit still inside the debounce pause is parsed first; text that does not parse
+            // is not saved.
+            _debounce.Stop();
+            ParseAndPreview();
+            if (_parsed == null || !SaveButton.IsEnabled) return;
             // Confirm only when the id is still served by its built-in, so the save would create
             // the overriding file; re-saving an existing file asks nothing.
             if (LabelTemplateCatalog.BuiltIn.All.Any(b => b.Id == _parsed.Id) &&

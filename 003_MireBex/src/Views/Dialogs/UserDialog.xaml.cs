@@ -118,7 +118,7 @@ namespace MireBex.Views.Dialogs
             if (!Prompt.Try(delegate { AppHost.Services.Users.Save(_edit, password); })) { return; }
             if (pin.Length > 0 && !Prompt.Try(delegate { AppHost.Services.Users.SetPin(_edit.Id, pin); })) { return; }
             // A typed PIN takes precedence over a pending clear.
-            if (pin.Length == 0 && _clearPin) { AppHost.Services.Users.SetPin(_edit.Id, null); }
+            if (pin.Length == 0 && _clearPin && !Prompt.Try(delegate { AppHost.Services.Users.SetPin(_edit.Id, null); })) { return; }
             Log.Info("User " + _edit.Username + " saved" + (pin.Length > 0 ? " (PIN set)" : (_clearPin ? " (PIN cleared)" : "")));
             Accept();
         }

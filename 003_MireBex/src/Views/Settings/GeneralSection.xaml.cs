@@ -65,7 +65,7 @@ namespace MireBex.Views.Settings
             var code = (string)((RadioButton)sender).Tag;
             Loc.SetLanguage(code);
             AppHost.Device.Current.Language = code;
-            AppHost.Device.Save();
+            Prompt.Try(() => AppHost.Device.Save());
 
             // Rebuild the open pages so their strings update.
             Dispatcher.BeginInvoke((System.Action)(() => MainWindow.Current?.ReloadPages()));

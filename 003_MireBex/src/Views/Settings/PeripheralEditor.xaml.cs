@@ -228,7 +228,7 @@ namespace MireBex.Views.Settings
                     try { pairing = (await actions.CheckPairingAsync(pairing.Id, cancel)) ?? pairing; }
                     catch (Exception ex) when (!(ex is OperationCanceledException)) { /* keep waiting */ }
                 }
-                Log.Info("Device paired (" + profile.Id + "): " + pairing.Value);
+                Log.Info("Device paired (" + profile.Id + ")");
                 return pairing.Value;
             }
         }
