@@ -35,7 +35,12 @@ namespace MireBex.Core.Devices
 				client.Close();
 				throw new IOException(string.Format("{0}:{1} is not reachable.", _host, _port));
 			}
-			client.EndConnect(async);		// Throws the real connection error
+			try {
+				client.EndConnect(async);	// Throws the real connection error
+			} catch (Exception) {
+				client.Close();
+				throw;
+			}
 			client.SendTimeout = 3000;
 			_client = client;
 			_stream = client.GetStream();

@@ -94,7 +94,7 @@ namespace MireBex.Core.Printing
         /// by name in the current culture.
         /// </summary>
         public IEnumerable<LabelTemplate> All =>
-            _templates.Values.OrderBy(t => !t.IsBuiltIn ? 1 : 0).ThenBy(t => t.Id != "label.shelf" ? 1 : 0).ThenBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase);
+            _templates.Values.OrderBy(t => !t.IsBuiltIn ? 1 : 0).ThenBy(t => !string.Equals(t.Id, "label.shelf", StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(t => t.Name, StringComparer.CurrentCultureIgnoreCase);
 
         public LabelTemplate Get(string id)
         {

@@ -34,7 +34,8 @@ public class DeviceSettingsStore
             if (File.Exists(_path))
                 s = Json.Deserialize<DeviceSettings>(File.ReadAllText(_path));
         }
-        catch (Exception) { s = null; }
+        // An existing file that cannot be read stops the load, so it is never saved over with defaults.
+        catch (Exception e) { throw new IOException(_path + ": " + e.Message, e); }
         s = s ?? new DeviceSettings();
 
         // Terminal kimliği ilk kurulumda üretilir ve cihazla birlikte kalır.
