@@ -179,7 +179,7 @@ public class MySqlTests
         const string exe = "MireBex.ResetAdmin.exe";
         var config = typeof(MySqlTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>().Configuration;
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-            foreach (var path in new[] { Path.Combine(dir.FullName, "002_MireBexResetAdmin", "bin", config, "net48", exe),
+            foreach (var path in new[] { Path.Combine(dir.FullName, "MireBex.ResetAdmin", "bin", config, "net48", exe),
                          Path.Combine(dir.FullName, "bin", "MireBex.ResetAdmin", config.ToLowerInvariant(), exe) })
                 if (File.Exists(path)) return path;
         throw new FileNotFoundException(exe);
