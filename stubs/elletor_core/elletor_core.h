@@ -1,7 +1,6 @@
 /*
  * Stand-in for the native engine elletor_core: written from its callers (Core/Native/ElletorNative.cs
- * and the code that uses it), not the real library. Exports and rules follow the stand-in contract
- * (design/native-engine.md, part A).
+ * and the code that uses it), not the real library.
  */
 #ifndef ELLETOR_CORE_H
 #define ELLETOR_CORE_H
@@ -40,7 +39,7 @@ ELLETOR_API int32_t elletor_reset(void);
 ELLETOR_API int32_t elletor_buy_url(char *out, int32_t cap);
 ELLETOR_API void    elletor_params(elletor_params_t *out);
 
-/* Size protocol (contract A4): returns strlen(s) + 1 and copies s only when it fits in cap. */
+/* Size protocol: returns strlen(s) + 1 and copies s only when it fits in cap. */
 int32_t elletor_put(const char *s, char *out, int32_t cap);
 
 #endif

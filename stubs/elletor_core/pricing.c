@@ -1,9 +1,9 @@
 /*
  * Stand-in for the native engine elletor_core, written from its callers (Core/Pricing/Cart.cs,
- * Core/Services/SalesService.2.cs): not the real library.
+ * Core/Services/SalesService.cs): not the real library.
  * This file: elletor_calculate (line gross, promotions, order discount, taxes) and elletor_refund
  * (proportional refund shares). Amounts are exact: __int128 counts of 10^-12, rounded half away
- * from zero (contract A7). Errors unwind with longjmp to the export, which frees everything.
+ * from zero. Errors unwind with longjmp to the export, which frees everything.
  */
 #include <setjmp.h>
 #include <stddef.h>

@@ -1,4 +1,4 @@
-using C = MireBex.Core.Native.ElletorNative;
+using MireBex.Core.Native;
 
 namespace MireBex.Core.Common
 {
@@ -63,10 +63,10 @@ namespace MireBex.Core.Common
 				{
 					if (_password != null)
 					{
-						byte[] salt = C.Random(16);
+						byte[] salt = ElletorNative.Random(16);
 						// Salt and verifier must precede the ciphertext, so they go to the
 						// unencrypted guard before any byte passes through the AES stream.
-						aes = new AesCtrStream(guard, C.ZipAesNew(_password, salt, 32, true, out byte[] verifier), true);
+						aes = new AesCtrStream(guard, ElletorNative.ZipAesNew(_password, salt, 32, true, out byte[] verifier), true);
 						dest = aes;
 						guard.Write(salt, 0, salt.Length);
 						guard.Write(verifier, 0, verifier.Length);
@@ -342,11 +342,11 @@ namespace MireBex.Core.Common
 				if (aesStream != null)
 				{
 					// Drain whatever the inflater left unread, then verify the 10-byte authentication code
-					byte[] taild = new byte[4096];
+					byte[] drain = new byte[4096];
 					// The inflater may stop before the end of the cipher data, and the
 					// authentication code covers every ciphertext byte, so the rest must pass
 					// through the cipher first.
-					while (aesStream.Read(taild, 0, taild.Length) > 0) { }
+					while (aesStream.Read(drain, 0, drain.Length) > 0) { }
 
 					byte[] mac = new byte[10];
 					// After draining, the archive stream sits right after the ciphertext, where
@@ -392,7 +392,7 @@ namespace MireBex.Core.Common
 
 			// Key length is twice the salt length: 16, 24 or 32 bytes.
 			int keyLen = saltLen * 2;
-			var h = C.ZipAesNew(password, salt, keyLen, false, out byte[] check);
+			var h = ElletorNative.ZipAesNew(password, salt, keyLen, false, out byte[] check);
 
 			// Cipher length excludes the salt, 2-byte verifier and 10-byte code; for AES-256 a
 			// 1,000-byte entry holds 1000-16-2-10 = 972 bytes.
@@ -546,14 +546,14 @@ namespace MireBex.Core.Common
 			// Encryption works in place, so a copy keeps the caller's buffer unchanged.
 			var tmp = new byte[count];
 			System.Buffer.BlockCopy(buffer, offset, tmp, 0, count);
-			C.ZipAesUpdate(_state, tmp, 0, count);
+			ElletorNative.ZipAesUpdate(_state, tmp, 0, count);
 			_inner.Write(tmp, 0, count);
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
 			int n = _inner.Read(buffer, offset, count);
-			if (n > 0) C.ZipAesUpdate(_state, buffer, offset, n);
+			if (n > 0) ElletorNative.ZipAesUpdate(_state, buffer, offset, n);
 			return n;
 		}
 
@@ -565,7 +565,7 @@ namespace MireBex.Core.Common
 
 		public byte[] AuthCode()
 		{
-			return C.ZipAesAuthCode(_state);
+			return ElletorNative.ZipAesAuthCode(_state);
 		}
 
 		protected override void Dispose(bool disposing)

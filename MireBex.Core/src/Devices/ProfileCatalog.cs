@@ -159,23 +159,23 @@ namespace MireBex.Core.Devices
         {
             var sb = new StringBuilder();
             int depth = 0;
-            bool s = false;
+            bool inString = false;
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                if (s)
+                if (inString)
                 {
                     // An escaped slash is written unescaped; every other escape pair is copied as
                     // is so a quote inside a string never ends it.
                     if (c == '\\' && i + 1 < json.Length && json[i + 1] == '/') { sb.Append('/'); i++; continue; }
                     sb.Append(c);
                     if (c == '\\' && i + 1 < json.Length) sb.Append(json[++i]);
-                    else if (c == '"') s = false;
+                    else if (c == '"') inString = false;
                     continue;
                 }
                 switch (c)
                 {
-                    case '"': s = true; sb.Append(c); break;
+                    case '"': inString = true; sb.Append(c); break;
                     // Depth goes up after an opener and down before a closer, two spaces per
                     // level; e.g. {"a":[1]} puts 1 at four spaces.
                     case '{': case '[': sb.Append(c).AppendLine().Append(new string(' ', ++depth * 2)); break;

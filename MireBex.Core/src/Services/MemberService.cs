@@ -77,15 +77,14 @@ public class MemberService
             if (m.Phone != null && cn.ExecuteScalar<long>(
                     "SELECT COUNT(*) FROM members WHERE Phone = @Phone AND Id <> @Id", m, tx) > 0)
                 throw new BusinessException("Error.PhoneExists", m.Phone);
-            // True means the row does not exist yet, despite the variable name; the insert path is
-            // taken.
-            var existing = Crud.Get<Member>(cn, m.Id, tx) == null;
+            // True means the row does not exist yet; the insert path is taken.
+            var isNew = Crud.Get<Member>(cn, m.Id, tx) == null;
             m.Code = givenCode ?? NextCode(cn, tx);
             // Girilmiş üye numarası da benzersiz olmalı.
             if (m.Code != null && cn.ExecuteScalar<long>(
                     "SELECT COUNT(*) FROM members WHERE Code = @Code AND Id <> @Id", m, tx) > 0)
                 throw new BusinessException("Error.MemberCodeExists", m.Code);
-            if (existing)
+            if (isNew)
             {
                 Crud.Insert(cn, m, tx);
                 return;

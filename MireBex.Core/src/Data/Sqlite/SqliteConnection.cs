@@ -80,7 +80,7 @@ namespace MireBex.Core.Data.Sqlite
                 ? SqliteNative.SQLITE_OPEN_READONLY
                 : SqliteNative.SQLITE_OPEN_READWRITE | SqliteNative.SQLITE_OPEN_CREATE;
             // Full-mutex mode lets the native handle be used from more than one thread.
-            flags |= 0x00010000; // OPEN_FULLMUTEX
+            flags |= SqliteNative.OPEN_FULLMUTEX;
 
             var errCode = SqliteNative.sqlite3_open_v2(SqliteNative.Utf8Z(_dataSource), out var db,
                 flags, IntPtr.Zero);

@@ -114,8 +114,8 @@ namespace MireBex.Core.Printing
             if (large && Measure.Of(left) + 1 + Measure.Of(right) > Width / 2) { large = false; bold = true; }
             int w = large ? Width / 2 : Width;
             // The -1 keeps at least one blank between label and value.
-            int left_width = w - Measure.Of(right) - 1;
-            if (Measure.Of(left) <= left_width)
+            int leftWidth = w - Measure.Of(right) - 1;
+            if (Measure.Of(left) <= leftWidth)
             {
                 // For example, at w 32 with right "9.99", the label is padded to 28 columns, so
                 // the value ends exactly at column 32.
@@ -130,8 +130,8 @@ namespace MireBex.Core.Printing
             // The value rides the last line of the label if it fits there;
             // otherwise it gets a line of its own.
             var last = wrap[wrap.Count - 1];
-            bool fits = Measure.Of(last) <= left_width;
-            foreach (var l in fits ? wrap.Take(wrap.Count - 1) : (IEnumerable<string>)wrap) Lines.Add(new ReceiptLine { Text = l, Bold = bold, Large = large });
+            bool fits = Measure.Of(last) <= leftWidth;
+            foreach (var l in fits ? wrap.Take(wrap.Count - 1) : wrap) Lines.Add(new ReceiptLine { Text = l, Bold = bold, Large = large });
             var tail = fits ? last : "";
             // Math.Max keeps the padding from going negative.
             Lines.Add(new ReceiptLine { Text = Measure.PadRight(tail, Math.Max(Measure.Of(tail), w - Measure.Of(right))) + right, Bold = bold, Large = large });
