@@ -122,14 +122,14 @@ namespace MireBex.CustomControl
             if (_fullScreenButton != null)
             {
                 _fullScreenButton.Visibility = IsFullScreen || CanResize ? Visibility.Visible : Visibility.Collapsed;
-                ((ContentControl)_fullScreenButton).Content = IsFullScreen ? "\uE73F" : "\uE740";
+                _fullScreenButton.Content = IsFullScreen ? "\uE73F" : "\uE740";
             }
             if (_minimizeButton != null)
                 _minimizeButton.Visibility = !IsFullScreen && ResizeMode != ResizeMode.NoResize ? Visibility.Visible : Visibility.Collapsed;
             if (_maximizeButton != null)
             {
                 _maximizeButton.Visibility = !IsFullScreen && CanResize ? Visibility.Visible : Visibility.Collapsed;
-                ((ContentControl)_maximizeButton).Content = maximized ? "\uE923" : "\uE922";
+                _maximizeButton.Content = maximized ? "\uE923" : "\uE922";
             }
         }
     }

@@ -92,7 +92,7 @@ namespace MireBex.Devices
             state.Subtotal = totals?.Subtotal ?? 0;
             state.Discount = totals?.Discount ?? 0;
             state.Promotions = totals?.Promotions.Select(p => new KeyValuePair<string, decimal>(p.Name, p.Amount)).ToList()
-                ?? (IReadOnlyList<KeyValuePair<string, decimal>>)new List<KeyValuePair<string, decimal>>();
+                ?? new List<KeyValuePair<string, decimal>>();
             state.OrderDiscount = totals?.OrderDiscount ?? 0;
             state.Tax = totals?.Tax ?? 0;
             state.Total = totals?.Total ?? 0;
@@ -137,7 +137,7 @@ namespace MireBex.Devices
         // ShowClosedCore 记住现状再让位；ResumeCore 恢复。
         public static void ShowClosed()
         {
-            Safe((Action)ShowClosedCore);
+            Safe(ShowClosedCore);
         }
 
         private static void ShowClosedCore()
@@ -150,7 +150,7 @@ namespace MireBex.Devices
 
         public static void Resume()
         {
-            Safe((Action)ResumeCore);
+            Safe(ResumeCore);
         }
 
         private static void ResumeCore()

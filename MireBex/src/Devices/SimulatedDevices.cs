@@ -117,8 +117,7 @@ namespace MireBex.Devices
         /// </summary>
         protected void Invoke(Action action)
         {
-            var dispatcher = _dispatcher;
-            dispatcher?.BeginInvoke(action);
+            _dispatcher?.BeginInvoke(action);
         }
 
         public void Dispose()

@@ -43,14 +43,14 @@ namespace MireBex.Devices {
         }
 
         public void Print(ReceiptDocument receipt) {
-            var queue = new PrintDialog();
+            var dialog = new PrintDialog();
             string chosen = Setup.Get("printer");
             // When no printer is set, or none matches by full or short name, the dialog's default
             // queue is used.
             if (chosen != null) {
                 using (var server = new LocalPrintServer()) {
                     PrintQueue match = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }).FirstOrDefault(delegate (PrintQueue q) { return q.FullName == chosen || q.Name == chosen; });
-                    if (match != null) queue.PrintQueue = match;
+                    if (match != null) dialog.PrintQueue = match;
                 }
             }
             // Converts millimetres to WPF's 96-per-inch units; for example 72 mm gives about 272
@@ -75,7 +75,7 @@ namespace MireBex.Devices {
                     FontSize = line.Large ? fontSize * 2 : fontSize
                 });
             }
-            queue.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator, "ELLETOR Receipt");
+            dialog.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator, "ELLETOR Receipt");
         }
     }
 }

@@ -109,7 +109,7 @@ namespace MireBex.Infrastructure
 
         // ---- IFileOpenDialog (shell32), raw COM ------
         private const uint FosPickFolders = 0x00000020, FosForceFileSystem = 0x00000040,
-                           FosPathMustExist = 0x00000800, SigdnFileSysPath = unchecked((uint)0x80058000);
+                           FosPathMustExist = 0x00000800, SigdnFileSysPath = 0x80058000;
 
         /// <summary>
         /// CharSet.Unicode is needed because the shell function takes a wide-character path.

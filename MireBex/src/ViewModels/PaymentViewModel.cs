@@ -53,7 +53,7 @@ namespace MireBex.ViewModels
             // An empty method list would leave Methods[0] failing below, so cash is added as the
             // fallback.
             if (Methods.Count == 0)
-                Methods.Add(new PaymentMethodOption { Id = "cash", Name = Loc.PaymentName("cash"), IconKey = IconFor("cash") });
+                Methods.Add(new PaymentMethodOption { Id = CashMethod, Name = Loc.PaymentName(CashMethod), IconKey = IconFor(CashMethod) });
 
             // Totals depend on what was paid so far: cash rounding follows non-cash
             // payments, so the amounts must be re-derived as lines come and go.
@@ -62,7 +62,7 @@ namespace MireBex.ViewModels
             // the remaining total.
             Method = Methods[0].Id;
             // Refunds are only paid out in cash.
-            if (IsPayout) Method = "cash";
+            if (IsPayout) Method = CashMethod;
         }
 
         // The sale is negative (refund), so the cashier hands money back instead of taking it.
@@ -334,7 +334,7 @@ namespace MireBex.ViewModels
         {
             switch (method)
             {
-                case "cash": return "Icon.Banknote";
+                case CashMethod: return "Icon.Banknote";
                 case "card": return "Icon.CreditCard";
                 case "mobile": return "Icon.Smartphone";
                 case "other": return "Icon.Wallet";

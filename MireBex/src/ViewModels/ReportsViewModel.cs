@@ -305,8 +305,7 @@ namespace MireBex.ViewModels
                     sb.AppendLine("rank,name,quantity,amount,orders");
                     // Products export every ranked row, not just the current page; categories are
                     // not paged.
-                    var product = _tab == "products";
-                    foreach (var p in product ? _productRows : CategoryRows)
+                    foreach (var p in _tab == "products" ? _productRows : CategoryRows)
                         sb.AppendLine(Join(p.Rank.ToString(), p.Name, Num(p.Quantity), Num(p.Amount), p.Count.ToString()));
                     return sb.ToString();
                 case "shifts":

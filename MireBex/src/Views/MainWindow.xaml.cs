@@ -386,8 +386,7 @@ namespace MireBex.Views
             ToastIcon.Data = (Geometry)FindResource(iconKey);
             ToastText.Text = message;
             ToastBox.Visibility = Visibility.Visible;
-            CubicEase e = new CubicEase { EasingMode = EasingMode.EaseOut };
-            ToastShift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-20, 0, TimeSpan.FromMilliseconds(350)) { EasingFunction = e });
+            ToastShift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-20, 0, TimeSpan.FromMilliseconds(350)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             ToastBox.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
             // Restarting the timer gives the newest message the full 3 s.
             _toastTimer.Stop();

@@ -286,8 +286,8 @@ namespace MireBex.Views.Dialogs
                         else Prompt.Info(Loc.T("Devices.ContinuousHint"));
                         break;
                     case "lineDisplay":
-                        var off = profile.Command("init");
-                        if (off != null) Write(CommandTemplate.Build(off));
+                        var init = profile.Command("init");
+                        if (init != null) Write(CommandTemplate.Build(init));
                         // The display's own link discards its bytes; the encoded layout is sent
                         // through Write instead.
                         using (var display = new GenericLineDisplay(DeviceFields.Setup(profile.Role, profile), new PrinterLink(bytes => { }, "console"), DeviceManager.Factory.DisplayText))

@@ -19,7 +19,7 @@ namespace MireBex.Views.Dialogs
 
         private void OnSelect(object sender, RoutedEventArgs e)
         {
-            var file = FileDialogs.OpenFile("CSV (*.csv)|*.csv");
+            var file = FileDialogs.OpenFile(FileDialogs.CsvFilter);
             if (file == null) return;
             _file = file;
             FileText.Text = Path.GetFileName(file);

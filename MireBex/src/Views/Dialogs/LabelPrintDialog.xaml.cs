@@ -88,9 +88,9 @@ namespace MireBex.Views.Dialogs
 
         void LoadTemplates(string selectId)
         {
-            var dm = MireBex.Devices.DeviceManager.LabelTemplates;
-            TemplateBox.ItemsSource = dm.All.Select(t => new TemplateItem { Id = t.Id, Name = DisplayName(t) }).ToList();
-            TemplateBox.SelectedValue = dm.Get(selectId).Id;
+            var templates = MireBex.Devices.DeviceManager.LabelTemplates;
+            TemplateBox.ItemsSource = templates.All.Select(t => new TemplateItem { Id = t.Id, Name = DisplayName(t) }).ToList();
+            TemplateBox.SelectedValue = templates.Get(selectId).Id;
         }
 
         void OnEditTemplate(object sender, RoutedEventArgs e)

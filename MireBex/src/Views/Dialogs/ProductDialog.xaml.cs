@@ -74,7 +74,7 @@ namespace MireBex.Views.Dialogs
             }
             // Auto mode applies whenever no image loaded, whether the path was null, "auto",
             // invalid, or failed to load.
-            _autoImage = !(uploaded != null);
+            _autoImage = uploaded == null;
             if (_autoImage) ShowAutoPreview();
             else ShowImage(uploaded);
 

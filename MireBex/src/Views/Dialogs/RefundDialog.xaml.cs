@@ -213,7 +213,7 @@ namespace MireBex.Views.Dialogs
                     // ignores case.
                     if (!CardTerminalReference.TryParse(p.Reference, out driver, out paymentId)
                         || !string.Equals(driver,
-                            ((MireBex.Core.Devices.IDevice)CardTerminals.Current).Setup.Profile.Driver,
+                            CardTerminals.Current.Setup.Profile.Driver,
                             StringComparison.OrdinalIgnoreCase))
                         return null;
                     return new { p.Amount, PaymentId = paymentId };

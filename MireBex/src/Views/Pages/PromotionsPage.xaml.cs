@@ -42,7 +42,7 @@ namespace MireBex.Views.Pages
         public static string Describe(Promotion p)
         {
             // "0.##" drops trailing zeros, so 12.50 shows as "12.5" and 10 as "10".
-            var x = p.Value.ToString("0.##", Loc.Culture);
+            var valueText = p.Value.ToString("0.##", Loc.Culture);
             switch (p.Kind)
             {
                 case "multi_buy":
@@ -52,9 +52,9 @@ namespace MireBex.Views.Pages
                 case "buy_get" when p.Value >= 100m:
                     return Loc.F("Promo.Rule.BuyGetFree", p.Quantity);
                 case "buy_get":
-                    return Loc.F("Promo.Rule.BuyGet", p.Quantity, x);
+                    return Loc.F("Promo.Rule.BuyGet", p.Quantity, valueText);
                 case "percent_off":
-                    return Loc.F("Promo.Rule.Percent", x);
+                    return Loc.F("Promo.Rule.Percent", valueText);
                 case "threshold":
                     return Loc.F("Promo.Rule.Threshold", Loc.Money(p.MinAmount), Loc.Money(p.Value));
                 default:

@@ -29,7 +29,7 @@ namespace MireBex.Views.Settings
                 radio.Checked += OnLanguage;
                 LanguagePanel.Children.Add(radio);
             }
-            (ThemeManager.IsDark ? (RadioButton)DarkOption : LightOption).IsChecked = true;
+            (ThemeManager.IsDark ? DarkOption : LightOption).IsChecked = true;
 
             TerminalBox.Text = Register.TerminalName;
 

@@ -77,17 +77,17 @@ namespace MireBex.Views.Settings
             var taxRate = store.TaxRates.Where(r => r.IsDefault).Sum(r => r.Rate) / 100m;
             // Must equal the sum of the sample line totals below (3.98 + 3.50 = 7.48), or the
             // previewed subtotal won't match the items.
-            var unit = 7.48m;
+            var subtotal = 7.48m;
             // Inclusive prices take the tax out of the price; exclusive prices add it on top. At
             // 20%, inclusive gives 7.48 - 7.48/1.2 ≈ 1.2467 and exclusive gives 7.48 × 0.2 =
             // 1.496, both before Money.Round.
-            var tax = store.PricesIncludeTax ? Money.Round(unit - unit / (1 + taxRate)) : Money.Round(unit * taxRate);
-            var total = store.PricesIncludeTax ? unit : unit + tax;
+            var tax = store.PricesIncludeTax ? Money.Round(subtotal - subtotal / (1 + taxRate)) : Money.Round(subtotal * taxRate);
+            var total = store.PricesIncludeTax ? subtotal : subtotal + tax;
             var sale = new Sale
             {
                 OrderNumber = SalesService.FormatOrderNumber(store.OrderNumberFormat, store.OrderNumberDigits, DateTime.Now, 1),
                 OperatorName = AppHost.CurrentUser?.Name,
-                Subtotal = unit,
+                Subtotal = subtotal,
                 TaxAmount = tax,
                 TotalAmount = total,
                 PaidAmount = 10m,
