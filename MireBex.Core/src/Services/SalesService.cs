@@ -107,7 +107,7 @@ namespace MireBex.Core.Services
                 change = paid - due;
             }
 
-            return _db.InTransaction(delegate(IDbConnection cn, IDbTransaction tx)
+            return _db.InTransaction((cn, tx) =>
             {
                 // The stock check runs inside the same transaction as the deductions below, so the
                 // row locks it takes last until commit.
@@ -327,7 +327,7 @@ namespace MireBex.Core.Services
             // Limit and offset are clamped integers, which is what makes it possible to
             // concatenate them into the SQL. Limit is at least 1 and offset at least 0.
             string sql = "SELECT s.* FROM sales s WHERE " + WhereOf(q) + " ORDER BY s.CreatedAt DESC LIMIT " + Math.Max(1, q.Limit) + " OFFSET " + Math.Max(0, q.Offset);
-            return _db.Run(delegate(IDbConnection cn)
+            return _db.Run(cn =>
             {
                 var sales = cn.Query<Sale>(sql, ParamsOf(q)).AsList();
                 AttachPaymentSummary(cn, sales);
@@ -343,7 +343,7 @@ namespace MireBex.Core.Services
             // from ordinary sales of the same kind.
             string sql = "SELECT s.Kind, " + NegativeOf("s") + " AS Negative, COUNT(*) AS Count, SUM(s.TotalAmount) AS Amount FROM sales s WHERE "
                 + WhereOf(q) + " GROUP BY s.Kind, " + NegativeOf("s");
-            var groups = _db.Run(delegate (IDbConnection cn) { return cn.Query<KindTotal>(sql, ParamsOf(q)).AsList(); });
+            var groups = _db.Run(cn => cn.Query<KindTotal>(sql, ParamsOf(q)).AsList());
             var t = new SaleTotals();
             foreach (var g in groups)
             {
@@ -404,7 +404,7 @@ namespace MireBex.Core.Services
 
         public Sale Get(string id)
         {
-            return _db.Run(delegate(IDbConnection cn)
+            return _db.Run(cn =>
             {
                 var sale = Crud.Get<Sale>(cn, id);
                 if (sale == null) return null;
@@ -422,13 +422,12 @@ namespace MireBex.Core.Services
         public Sale GetLast(string terminalId)
         {
             if (terminalId.IsBlank()) return null;
-            string id = _db.Run(delegate (IDbConnection cn) { return cn.QueryFirstOrDefault<string>(
+            string id = _db.Run(cn => cn.QueryFirstOrDefault<string>(
                 "SELECT Id FROM (" +
                 "SELECT Id, CreatedAt FROM (SELECT s.Id, s.CreatedAt FROM sales s WHERE s.TerminalId = @terminalId ORDER BY s.CreatedAt DESC LIMIT 1) a" +
                 " UNION ALL SELECT Id, CreatedAt FROM (SELECT s.Id, s.CreatedAt FROM sales s WHERE s.TerminalId IS NULL AND s.ShiftId IN (SELECT h.Id FROM shifts h WHERE h.TerminalId = @terminalId) ORDER BY s.CreatedAt DESC LIMIT 1) b) x" +
                 " ORDER BY CreatedAt DESC LIMIT 1",
-                new { terminalId });
-            });
+                new { terminalId }));
             // The ID is looked up first and the sale is then fully loaded. A blank terminal
             // returns null without touching the database.
             return id == null ? null : Get(id);
@@ -437,7 +436,7 @@ namespace MireBex.Core.Services
         // 指定交易的所有退貨交易(依建立時間)
         public List<Sale> GetRefundsOf(string saleId)
         {
-            return _db.Run(delegate (IDbConnection cn)
+            return _db.Run(cn =>
             {
                 return cn.Query<Sale>("SELECT * FROM sales WHERE OriginalSaleId = @saleId ORDER BY CreatedAt", new { saleId }).AsList();
             });
@@ -456,7 +455,7 @@ namespace MireBex.Core.Services
             // is refused before a transaction is opened.
             var requested = (lines ?? new List<RefundLine>()).Where(l => l.Quantity > 0).ToList();
             if (requested.Count == 0) throw new BusinessException("Error.NothingToRefund");
-            return _db.InTransaction(delegate(IDbConnection cn, IDbTransaction tx)
+            return _db.InTransaction((cn, tx) =>
             {
                 cn.Execute("UPDATE sales SET Status = Status WHERE Id = @saleId", new { saleId }, tx); // 讀原交易前先取的寫鎖:同一筆原交易同時退貨會被序列化,累計上限才可靠
                 var original = Crud.Get<Sale>(cn, saleId, tx);
@@ -664,7 +663,7 @@ namespace MireBex.Core.Services
         {
             var requested = (lines ?? new List<RefundLine>()).Where(l => l.Quantity > 0).ToList();
             if (requested.Count == 0) return 0;
-            return _db.Run(delegate (IDbConnection cn)
+            return _db.Run(cn =>
             {
                 var sale = Crud.Get<Sale>(cn, saleId);
                 if (sale == null) return 0;
