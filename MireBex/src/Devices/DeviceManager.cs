@@ -38,7 +38,7 @@ namespace MireBex.Devices {
         public static IEnumerable<Core.Devices.ICustomerDisplay> Displays { get { return All.OfType<Core.Devices.ICustomerDisplay>(); } }
         public static IEnumerable<Core.Devices.IDevice> All {
             // Copied into a list so callers can enumerate while Apply or Remove changes the table.
-            get { return Devices.Values.Select(delegate (Entry e) { return e.Device; }).ToList(); }
+            get { return Devices.Values.Select(e => e.Device).ToList(); }
         }
 
         public static Core.Devices.IDevice Get(string role) {
@@ -50,8 +50,8 @@ namespace MireBex.Devices {
         public static void Start() {
             // Drivers log through these hooks; set before any device is created so early driver
             // messages reach the application log.
-            Core.Devices.DeviceLog.Info = delegate (string s) { Infrastructure.Log.Info(s); };
-            Core.Devices.DeviceLog.Error = delegate (string s, Exception ex) { Infrastructure.Log.Error(s, ex); };
+            Core.Devices.DeviceLog.Info = s => Infrastructure.Log.Info(s);
+            Core.Devices.DeviceLog.Error = (s, ex) => Infrastructure.Log.Error(s, ex);
 
             // Labels come first because ReloadCatalog hands Label to the factory and devices
             // started by Apply may show text at once.
@@ -95,12 +95,12 @@ namespace MireBex.Devices {
             var problems = new List<string>();
             // Catalog is null until ReloadCatalog has run, so profile errors are skipped rather
             // than thrown on before startup.
-            problems.AddRange((Catalog == null ? null : Catalog.Errors.Select(delegate (string e) { return Infrastructure.Loc.T("Devices.Problem.Profile") + " " + e; })) ?? Enumerable.Empty<string>());
-            problems.AddRange(Templates.Errors.Select(delegate (string e) { return Infrastructure.Loc.T("Devices.Problem.Template") + " " + e; }));
-            problems.AddRange(LabelTemplates.Errors.Select(delegate (string e) { return Infrastructure.Loc.T("Devices.Problem.LabelTemplate") + " " + e; }));
+            problems.AddRange((Catalog == null ? null : Catalog.Errors.Select(e => Infrastructure.Loc.T("Devices.Problem.Profile") + " " + e)) ?? Enumerable.Empty<string>());
+            problems.AddRange(Templates.Errors.Select(e => Infrastructure.Loc.T("Devices.Problem.Template") + " " + e));
+            problems.AddRange(LabelTemplates.Errors.Select(e => Infrastructure.Loc.T("Devices.Problem.LabelTemplate") + " " + e));
             // Only devices in the Error state are listed; disabled roles have no entry and so
             // never appear.
-            foreach (Core.Devices.IDevice device in All.Where(delegate (Core.Devices.IDevice d) { return d.Status == DeviceStatus.Error; }))
+            foreach (Core.Devices.IDevice device in All.Where(d => d.Status == DeviceStatus.Error))
                 problems.Add(Infrastructure.Loc.T("Devices.Role." + device.Setup.Role + ".Title") + ": " + StatusLine(device));
             return problems;
         }
@@ -117,7 +117,7 @@ namespace MireBex.Devices {
                 try {
                     // The timeout guards against a device that stays Connecting forever and would
                     // otherwise keep the timer running.
-                    if (All.All(delegate (Core.Devices.IDevice d) { return d.Status != DeviceStatus.Connecting; }) || (DateTime.UtcNow - started).TotalSeconds >= maxSeconds) {
+                    if (All.All(d => d.Status != DeviceStatus.Connecting) || (DateTime.UtcNow - started).TotalSeconds >= maxSeconds) {
                         timer.Stop();
                         var problems = DeviceManager.Problems();
                         // The timer is already stopped, so returning here ends the check for good
@@ -155,7 +155,7 @@ namespace MireBex.Devices {
             // Copied with a case-insensitive comparer so the caller's saved dictionary is never
             // altered and keys match whatever their case.
             var values = new Dictionary<string, string>(saved ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
-            foreach (SettingField field in DeviceFields.For(profile).Where(delegate (SettingField f) { return f.Type == "secret"; })) {
+            foreach (SettingField field in DeviceFields.For(profile).Where(f => f.Type == "secret")) {
                 string value;
                 // Only secret fields that already have a saved value are unprotected; missing ones
                 // stay absent.
@@ -171,7 +171,7 @@ namespace MireBex.Devices {
         public static void PresetValue(string key, string value) {
             // Works on a clone so the stored config is untouched until Save.
             PeripheralConfig config = Store.Current.Clone();
-            foreach (DeviceProfile profile in Catalog.All.Where(delegate (DeviceProfile p) { return DeviceFields.For(p).Any(delegate (SettingField f) { return string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase); }); })) {
+            foreach (DeviceProfile profile in Catalog.All.Where(p => DeviceFields.For(p).Any(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase)))) {
                 var bucket = config.Role(profile.Role).Settings;
                 Dictionary<string, string> values;
                 // Creates the profile's bucket when it is missing or null so the value has
@@ -187,8 +187,7 @@ namespace MireBex.Devices {
         static Dictionary<string, DeviceSetup> Configured() {
             var configs = new Dictionary<string, DeviceSetup>();
             foreach (string role in DeviceRoles.All) {
-                RoleConfig roleConfig;
-                roleConfig = Store.Current.Roles != null && Store.Current.Roles.TryGetValue(role, out roleConfig) ? roleConfig : null;
+                RoleConfig roleConfig = Store.Current.Roles != null && Store.Current.Roles.TryGetValue(role, out var found) ? found : null;
                 if (roleConfig == null || !roleConfig.IsEnabled) continue;
                 // A profile missing from the catalog gets a placeholder so the role still produces
                 // a setup; Create then turns it into a BrokenDevice.
@@ -205,7 +204,7 @@ namespace MireBex.Devices {
             // Devices whose role is now disabled or whose setup signature changed are stopped
             // before new ones open, so a port is released before its replacement claims it. The
             // 500 ms bound keeps Apply short.
-            Remove(Devices.Keys.Where(delegate (string role) { DeviceSetup c; return !configs.TryGetValue(role, out c) || c.Signature != Devices[role].Signature; }).ToList(), 500);
+            Remove(Devices.Keys.Where(role => !configs.TryGetValue(role, out DeviceSetup c) || c.Signature != Devices[role].Signature).ToList(), 500);
 
             foreach (KeyValuePair<string, DeviceSetup> pair in configs) {
                 // Unchanged devices survived the removal above and are left running.

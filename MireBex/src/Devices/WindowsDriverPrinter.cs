@@ -49,7 +49,7 @@ namespace MireBex.Devices {
             // queue is used.
             if (chosen != null) {
                 using (var server = new LocalPrintServer()) {
-                    PrintQueue match = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }).FirstOrDefault(delegate (PrintQueue q) { return q.FullName == chosen || q.Name == chosen; });
+                    PrintQueue match = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }).FirstOrDefault(q => q.FullName == chosen || q.Name == chosen);
                     if (match != null) dialog.PrintQueue = match;
                 }
             }

@@ -40,7 +40,7 @@ namespace MireBex.Infrastructure
                 {
                     // Tick counter wraps every ~49 days; uint subtraction absorbs the wrap so
                     // the result is correct modulo 2^32 (~49 days) — plenty for an idle timeout.
-                    uint elapsed = unchecked((uint)Environment.TickCount - info.Time);
+                    uint elapsed = (uint)Environment.TickCount - info.Time;
                     // Example: with ticks at 5 and last input at 4294967291 (just before a wrap),
                     // elapsed is 10 ms.
                     return TimeSpan.FromMilliseconds(elapsed);

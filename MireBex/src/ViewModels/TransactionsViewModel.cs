@@ -179,7 +179,7 @@ namespace MireBex.ViewModels
             foreach (var s in AppHost.Services.Sales.Find(Query(int.MaxValue)))
                 sb.AppendLine(Join(s.OrderNumber, s.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss"), s.Kind, s.Status,
                     Num(s.Subtotal), Num(s.DiscountAmount), Num(s.TaxAmount), Num(s.TotalAmount),
-                    string.Join(" ", System.Linq.Enumerable.Select(s.Payments,
+                    string.Join(" ", s.Payments.Select(
                         p => p.Method + ":" + Num(p.Amount))), s.MemberName, s.OperatorName));
             return sb.ToString();
         }
